@@ -28,6 +28,15 @@ namespace BigWalkPublicLobbies
             DebugLog.Verbose = verbose.Value;
             verbose.SettingChanged += (s, e) => { DebugLog.Verbose = verbose.Value; };
 
+            var taggedRounds = Config.Bind("Search", "TaggedRounds", 1,
+                "一次刷新执行的定向搜索（模组房 bwpl_open）轮数：单轮上限 200，模组房总数远小于 200，1 轮即全量，"
+                + "多轮仅容错；0 = 关闭搜索（不发任何请求，立即显示空列表）；最大 10（过大会单帧连发触发 EOS 限流）");
+            // Out-of-range config values are clamped here rather than rejected, so -3 becomes 0
+            // (search off) and 25 becomes 10.
+            ModState.TaggedRounds = NormalizeTaggedRounds(taggedRounds.Value);
+            taggedRounds.SettingChanged += (_, _) =>
+                ModState.TaggedRounds = NormalizeTaggedRounds(taggedRounds.Value);
+
             // 房间标签/公开密码由 config 开关控制（默认开启：任何玩家建房
             // 都会公开本房间密码 = EOS 公开属性）。改法：建房页（「建立主机」
             // 选择页/确认页）左侧的「模组房标签」开关（立即生效，并把新状态
@@ -142,6 +151,14 @@ namespace BigWalkPublicLobbies
                               + "（当前房间已发布的属性不会追溯移除，重开房间即消失）。"
                               + "想让模组玩家看到你的房间：建房页打开「模组房标签」开关，"
                               + "或把 config 里 [Mod] EnableRoomTag 改为 true。");
+        }
+
+        // TaggedRounds 范围夹紧：0 = 关闭搜索；正数上限 10（过大会单帧连发触发 EOS 限流）。
+        private static int NormalizeTaggedRounds(int value)
+        {
+            if (value < 0) return 0;
+            if (value > 10) return 10;
+            return value;
         }
     }
 
