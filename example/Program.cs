@@ -95,6 +95,9 @@ internal static class Program
                 break;
             case "unload":
                 _plugin.Unload();
+                // As a plugin reloader does: the components the plugin added go with it.
+                var mod = UnityEngine.Object.FindObjectOfType<PublicLobbyMod>(true);
+                if (mod != null) UnityEngine.Object.Destroy(mod.gameObject);
                 break;
             case "load":
                 _plugin = new Plugin();

@@ -555,13 +555,13 @@ namespace BigWalkPublicLobbies
     // ========== 「公开房间」面板 ==========
     // 首次 Show 时搭建（对象被销毁后再次 Show 会重建），作为覆盖层挂在主菜单所在 Canvas 的最后一个子物体；
     // 显示期间隐藏原版 StartButtons。引擎侧没有布局组件/遮罩：所有位置都用 RectTransform 锚点与偏移自己摆。
-    // 卡片列表是固定数量的槽位（Card0、Card1…），每槽显示 _filtered[_offset + i]，房间多于槽位时用滚动条换页。
+    // 卡片列表是固定数量的槽位（Card0、Card1…），槽位 i 显示 _filtered[_offset + i]，房间多于槽位时用滚动条换页。
     public class PublicLobbyPanel
     {
         private const float CardHeight = 96f;
         private const float CardGap = 10f;
         private const float ScrollbarWidth = 22f;
-        private const int FallbackSlots = 6;
+        private const int FallbackSlots = 6;   // 读不到列表区高度时的槽位数
 
         private static readonly Color BackdropColor = new Color(0.04f, 0.05f, 0.07f, 0.96f);
         private static readonly Color PaneColor = new Color(1f, 1f, 1f, 0.06f);
@@ -580,14 +580,13 @@ namespace BigWalkPublicLobbies
         private GameObject _hiddenStartButtons;   // 本面板隐藏的 StartButtons（Hide 时恢复）
         private bool _shown;
         private bool _searching;
-        private int _dots = -1;
+        private int _dots;
 
         private TMP_Text _title, _searchText, _placeholder, _langLabel, _refreshLabel, _status, _loading;
         private TMP_Text _emptyTitle, _emptyReason, _emptyHint;
         private TMP_Text _dWorld, _dHost, _dCode, _dPassword, _joinLabel, _backLabel;
-        private TMP_InputField _search;
         private Scrollbar _scrollbar;
-        private bool _scrollSync;                 // 代码设置滚动条时忽略回调
+        private bool _scrollSync;                 // 代码设置滚动条数值时忽略回调
         private readonly List<CardSlot> _cards = new List<CardSlot>();
 
         private List<RoomInfo> _rooms = new List<RoomInfo>();
@@ -596,7 +595,6 @@ namespace BigWalkPublicLobbies
         private RoomInfo _selected;
         private string _filterText = "";
         private bool _langOnly;
-        private string _emptyReasonKey, _emptyHintKey;
         private Func<string> _statusFn;           // 状态行文本（切换语言时重新求值）
 
         public bool IsShown { get { return _shown; } }
@@ -615,7 +613,6 @@ namespace BigWalkPublicLobbies
             catch (Exception e) { DebugLog.Warn("[UI] 显示公开房间面板失败: " + e.Message); return; }
 
             HideStartButtons();
-
             _selected = null;
             UpdateDetail();
             StartSearch();
@@ -628,13 +625,10 @@ namespace BigWalkPublicLobbies
             bool wasShown = _shown;
             _shown = false;
             _searching = false;
-            try
-            {
-                // 只恢复本面板隐藏的那一组（未显示过时不动原版菜单）
-                if (_hiddenStartButtons != null) _hiddenStartButtons.SetActive(true);
-                _hiddenStartButtons = null;
-            }
+            // 只恢复本面板隐藏的那一组（未显示过时不动原版菜单）
+            try { if (_hiddenStartButtons != null) _hiddenStartButtons.SetActive(true); }
             catch (Exception e) { DebugLog.Warn("[UI] 恢复 StartButtons 失败: " + e.Message); }
+            _hiddenStartButtons = null;
             try { LobbyScanner.ResetBatch(false); }
             catch (Exception e) { DebugLog.Warn("[UI] 关闭面板时重置搜索失败: " + e.Message); }
             try { if (_root != null) _root.SetActive(false); }
@@ -662,7 +656,6 @@ namespace BigWalkPublicLobbies
             _root = null;
             _cards.Clear();
             _scrollbar = null;
-            _search = null;
             DebugLog.Debug("[UI] 公开房间面板已销毁");
         }
 
@@ -678,8 +671,7 @@ namespace BigWalkPublicLobbies
                 Hide();
                 return;
             }
-
-            // 面板打开后才找到的 StartButtons 也要隐藏
+            // 面板打开后才找到（或被重新显示）的 StartButtons 也要隐藏
             if (ModState.StartButtons != null && ModState.StartButtons.activeSelf) HideStartButtons();
 
             if (_searching)
@@ -689,15 +681,15 @@ namespace BigWalkPublicLobbies
                 catch (Exception e) { DebugLog.Warn("[UI] 推进搜索批次失败（按搜索结束处理）: " + e.Message); done = true; }
                 if (done) FinishSearch();
             }
-
             if (_searching)
             {
+                // 「搜索中」后的 0..3 个点，每 0.5 秒变一次；只在变化时写文本
                 int dots = (int)(Time.realtimeSinceStartup * 2f) % 4;
                 if (dots != _dots) { _dots = dots; WriteStatus(false); }
             }
         }
 
-        // ------------------------------------------------ 搜索
+        // ------------------------------------------------ 搜索与筛选
 
         private void StartSearch()
         {
@@ -708,9 +700,9 @@ namespace BigWalkPublicLobbies
             _offset = 0;
             try { LobbyScanner.ResetBatch(); }
             catch (Exception e) { DebugLog.Warn("[UI] 发起搜索失败: " + e.Message); }
-            SetStatus(() => ModText.T("searching_base") + new string('.', Math.Max(0, _dots)));
             SetText(_refreshLabel, ModText.T("searching"), false);
-            Redraw();
+            SetStatus(() => ModText.T("searching_base") + new string('.', _dots));
+            Redraw(false);
         }
 
         private void FinishSearch()
@@ -719,19 +711,17 @@ namespace BigWalkPublicLobbies
             try { _rooms = LobbyScanner.GetRoomsSnapshot() ?? new List<RoomInfo>(); }
             catch (Exception e) { DebugLog.Warn("[UI] 读取房间快照失败: " + e.Message); _rooms = new List<RoomInfo>(); }
 
-            // 按房间码保留选中
+            // 按房间码保留选中（房间已不在则清空详情）
             if (_selected != null)
             {
                 RoomInfo keep = null;
-                for (int i = 0; i < _rooms.Count; i++)
-                    if (_rooms[i].JoinCode == _selected.JoinCode) { keep = _rooms[i]; break; }
+                foreach (RoomInfo r in _rooms) if (r.JoinCode == _selected.JoinCode) { keep = r; break; }
                 _selected = keep;
                 UpdateDetail();
             }
-
             SetText(_refreshLabel, ModText.T("refresh"), false);
             ApplyFilter();
-            Redraw();
+            Redraw(false);
             SetStatus(ResultStatus);
             DebugLog.Info($"[UI] 搜索完成：{_rooms.Count} 个房间，筛选后显示 {_filtered.Count} 个（结局={LobbyScanner.Outcome}）");
         }
@@ -739,16 +729,12 @@ namespace BigWalkPublicLobbies
         private void ApplyFilter()
         {
             _filtered.Clear();
-            for (int i = 0; i < _rooms.Count; i++)
-            {
-                RoomInfo r = _rooms[i];
-                if (!MatchesText(r)) continue;
-                if (_langOnly && !InLangGroup(r)) continue;
-                _filtered.Add(r);
-            }
+            foreach (RoomInfo r in _rooms)
+                if (MatchesText(r) && (!_langOnly || InLangGroup(r))) _filtered.Add(r);
             _offset = 0;
         }
 
+        // 世界名或房主名包含搜索词（忽略大小写）
         private bool MatchesText(RoomInfo r)
         {
             if (string.IsNullOrEmpty(_filterText)) return true;
@@ -768,7 +754,7 @@ namespace BigWalkPublicLobbies
             if (total == 0 && LobbyScanner.Outcome != LobbyScanner.SearchOutcome.Success) return ModText.T("no_rooms");
             if (shown == total) return ModText.T("rooms_count", total);
             int textShown = 0;
-            for (int i = 0; i < _rooms.Count; i++) if (MatchesText(_rooms[i])) textShown++;
+            foreach (RoomInfo r in _rooms) if (MatchesText(r)) textShown++;
             if (_langOnly && shown < textShown)
                 return ModText.T("showing_lang", shown, total, ModText.T("lang_group_name"), _filterText);
             return ModText.T("showing", shown, total);
@@ -780,7 +766,7 @@ namespace BigWalkPublicLobbies
         {
             _filterText = (value ?? "").Trim();
             ApplyFilter();
-            Redraw();
+            Redraw(false);
             if (!_searching) SetStatus(ResultStatus);
         }
 
@@ -789,7 +775,7 @@ namespace BigWalkPublicLobbies
             _langOnly = !_langOnly;
             WriteLangLabel(false);
             ApplyFilter();
-            Redraw();
+            Redraw(false);
             if (!_searching) SetStatus(ResultStatus);
             DebugLog.Debug("[UI] 仅本语言筛选 → " + _langOnly);
         }
@@ -803,11 +789,10 @@ namespace BigWalkPublicLobbies
         private void OnScroll(float value)
         {
             if (_scrollSync) return;
-            int max = Math.Max(0, _filtered.Count - _cards.Count);
-            int offset = (int)Math.Round(value * max);
+            int offset = (int)Math.Round(value * Math.Max(0, _filtered.Count - _cards.Count));
             if (offset == _offset) return;
             _offset = offset;
-            Redraw();
+            Redraw(false);
         }
 
         private void SelectSlot(int slot)
@@ -816,12 +801,13 @@ namespace BigWalkPublicLobbies
             if (idx < 0 || idx >= _filtered.Count) return;
             RoomInfo room = _filtered[idx];
             _selected = room;
-            Redraw();
+            Redraw(false);
             UpdateDetail();
             SetStatus(() => ModText.T("selected", WorldOf(room), room.JoinCode));
             DebugLog.Debug("[UI] 选中房间 " + room.JoinCode);
         }
 
+        // 加入选中的房间：预置密码自动填入，再直接按房间码连接（日志绝不记录密码）
         private void JoinSelected()
         {
             RoomInfo room = _selected;
@@ -864,13 +850,12 @@ namespace BigWalkPublicLobbies
                 WriteLangLabel(true);
                 SetText(_refreshLabel, ModText.T(_searching ? "searching" : "refresh"), true);
                 SetText(_loading, ModText.T("loading"), true);
-                SetText(_emptyTitle, ModText.T("empty_title"), true);
                 SetText(_joinLabel, ModText.T("join"), true);
                 SetText(_backLabel, ModText.T("back"), true);
-                for (int i = 0; i < _cards.Count; i++) SetText(_cards[i].Join, ModText.T("join_short"), true);
-                // 语言分组随语言变化：开着筛选时重新筛选
+                foreach (CardSlot c in _cards) SetText(c.Join, ModText.T("join_short"), true);
+                // 语言分组随语言变化：开着「仅本语言」时重新筛选
                 if (_langOnly) ApplyFilter();
-                RedrawCore(true);
+                Redraw(true);
                 WriteStatus(true);
                 if (forceDesc) UpdateDetail();
             }
@@ -896,7 +881,7 @@ namespace BigWalkPublicLobbies
             catch (Exception e) { DebugLog.Debug("[UI] 状态行写入失败: " + e.Message); }
         }
 
-        // 仅在文本变化（或 force）时写入，并先套用字体
+        // 仅在文本变化（或 force）时写入，并先套用字体——绝不每帧写
         private static void SetText(TMP_Text t, string s, bool force)
         {
             if (t == null) return;
@@ -906,32 +891,25 @@ namespace BigWalkPublicLobbies
             t.text = s;
         }
 
-        private static string WorldOf(RoomInfo r)
-        {
-            return string.IsNullOrEmpty(r.WorldName) ? ModText.T("unknown_world") : r.WorldName;
-        }
+        private static string WorldOf(RoomInfo r) { return string.IsNullOrEmpty(r.WorldName) ? ModText.T("unknown_world") : r.WorldName; }
 
-        private static string HostOf(RoomInfo r)
-        {
-            return string.IsNullOrEmpty(r.HostName) ? ModText.T("unknown_host") : r.HostName;
-        }
+        private static string HostOf(RoomInfo r) { return string.IsNullOrEmpty(r.HostName) ? ModText.T("unknown_host") : r.HostName; }
 
         // 冒号跟随当前语言（host_label 以全角冒号结尾的语言用全角）
-        private static string Sep()
+        private static string Sep() { return ModText.T("host_label").EndsWith("：") ? "：" : ": "; }
+
+        private static void SetActive(Component c, bool on)
         {
-            return ModText.T("host_label").EndsWith("：") ? "：" : ": ";
+            if (c != null && c.gameObject.activeSelf != on) c.gameObject.SetActive(on);
         }
 
         // ------------------------------------------------ 重绘
 
-        private void Redraw() { RedrawCore(false); }
-
-        private void RedrawCore(bool force)
+        private void Redraw(bool force)
         {
             if (_root == null) return;
             int maxOffset = Math.Max(0, _filtered.Count - _cards.Count);
-            if (_offset > maxOffset) _offset = maxOffset;
-            if (_offset < 0) _offset = 0;
+            _offset = Math.Max(0, Math.Min(_offset, maxOffset));
 
             for (int i = 0; i < _cards.Count; i++)
             {
@@ -946,16 +924,15 @@ namespace BigWalkPublicLobbies
                     SetText(c.World, WorldOf(r), force);
                     SetText(c.Host, ModText.T("host", HostOf(r)), force);
                     SetText(c.Code, ModText.T("code", r.JoinCode), force);
+                    // 人数只在已知时显示
                     bool players = r.CurrentPlayers >= 0 && r.MaxPlayers > 0;
-                    if (c.Players != null)
-                    {
-                        if (c.Players.gameObject.activeSelf != players) c.Players.gameObject.SetActive(players);
-                        if (players) SetText(c.Players, r.CurrentPlayers + "/" + r.MaxPlayers, force);
-                    }
+                    SetActive(c.Players, players);
+                    if (players) SetText(c.Players, r.CurrentPlayers + "/" + r.MaxPlayers, force);
                     if (c.Bg != null)
                     {
                         bool sel = _selected != null && _selected.JoinCode == r.JoinCode;
-                        c.Bg.color = sel ? new Color(UiStyle.AccentYellow.r, UiStyle.AccentYellow.g, UiStyle.AccentYellow.b, 0.35f) : c.BgColor;
+                        Color y = UiStyle.AccentYellow;
+                        c.Bg.color = sel ? new Color(y.r, y.g, y.b, 0.35f) : c.BgColor;
                     }
                 }
                 catch (Exception e) { DebugLog.Warn("[UI] 卡片 " + i + " 绘制失败: " + e.Message); }
@@ -963,11 +940,7 @@ namespace BigWalkPublicLobbies
 
             try { UpdateScrollbar(maxOffset); }
             catch (Exception e) { DebugLog.Warn("[UI] 滚动条更新失败: " + e.Message); }
-            try
-            {
-                if (_loading != null && _loading.gameObject.activeSelf != _searching) _loading.gameObject.SetActive(_searching);
-                UpdateEmptyState(force);
-            }
+            try { SetActive(_loading, _searching); UpdateEmptyState(force); }
             catch (Exception e) { DebugLog.Warn("[UI] 空状态更新失败: " + e.Message); }
         }
 
@@ -975,62 +948,42 @@ namespace BigWalkPublicLobbies
         {
             if (_scrollbar == null) return;
             bool need = !_searching && _filtered.Count > _cards.Count;
-            if (_scrollbar.gameObject.activeSelf != need) _scrollbar.gameObject.SetActive(need);
+            SetActive(_scrollbar, need);
             if (!need) return;
             float size = _cards.Count / (float)_filtered.Count;
             float value = maxOffset > 0 ? _offset / (float)maxOffset : 0f;
             _scrollSync = true;
-            try
-            {
-                _scrollbar.size = size;
-                _scrollbar.value = value;
-            }
+            try { _scrollbar.size = size; _scrollbar.value = value; }
             finally { _scrollSync = false; }
+            // TopToBottom：value 0 = 顶端；滑块按 value/size 摆
             RectTransform h = _scrollbar.handleRect;
-            if (h != null)
-            {
-                // TopToBottom：value 0 = 顶端
-                float top = 1f - value * (1f - size);
-                Place(h, new Vector2(0f, top - size), new Vector2(1f, top), Vector2.zero, Vector2.zero);
-            }
+            float top = 1f - value * (1f - size);
+            if (h != null) Place(h, 0f, top - size, 1f, top);
         }
 
+        // 空状态：列表里没有可见卡片，或只列出了自己的房间（卡片与空状态同时显示）
         private void UpdateEmptyState(bool force)
         {
-            string reason = null, hint = null;
+            string reason = null, hint = "empty_hint_refresh";
             if (!_searching)
             {
                 if (_filtered.Count == 0)
                 {
+                    LobbyScanner.SearchOutcome o = LobbyScanner.Outcome;
                     if (_rooms.Count > 0) { reason = "empty_filtered"; hint = "empty_hint_filter"; }
-                    else
-                    {
-                        var o = LobbyScanner.Outcome;
-                        reason = o == LobbyScanner.SearchOutcome.NoSignal || o == LobbyScanner.SearchOutcome.TimedOut
-                            ? "empty_failed" : "empty_none";
-                        hint = "empty_hint_refresh";
-                    }
+                    else if (o == LobbyScanner.SearchOutcome.NoSignal || o == LobbyScanner.SearchOutcome.TimedOut) reason = "empty_failed";
+                    else reason = "empty_none";
                 }
-                else if (LobbyScanner.LocalRoomMerged && _rooms.Count == 1)
-                {
-                    reason = "empty_self"; hint = "empty_hint_refresh";
-                }
+                else if (LobbyScanner.LocalRoomMerged && _rooms.Count == 1) reason = "empty_self";
             }
-            _emptyReasonKey = reason;
-            _emptyHintKey = hint;
             bool show = reason != null;
             SetActive(_emptyTitle, show);
             SetActive(_emptyReason, show);
             SetActive(_emptyHint, show);
             if (!show) return;
             SetText(_emptyTitle, ModText.T("empty_title"), force);
-            SetText(_emptyReason, ModText.T(_emptyReasonKey), force);
-            SetText(_emptyHint, ModText.T(_emptyHintKey), force);
-        }
-
-        private static void SetActive(TMP_Text t, bool on)
-        {
-            if (t != null && t.gameObject.activeSelf != on) t.gameObject.SetActive(on);
+            SetText(_emptyReason, ModText.T(reason), force);
+            SetText(_emptyHint, ModText.T(hint), force);
         }
 
         private void UpdateDetail()
@@ -1039,15 +992,12 @@ namespace BigWalkPublicLobbies
             RoomInfo r = _selected;
             if (r == null)
             {
-                SetText(_dWorld, "", false);
-                SetText(_dHost, "", false);
-                SetText(_dCode, "", false);
-                SetText(_dPassword, "", false);
+                SetText(_dWorld, "", false); SetText(_dHost, "", false);
+                SetText(_dCode, "", false); SetText(_dPassword, "", false);
                 return;
             }
-            string pw = r.HasPasswordAttribute
-                ? (string.IsNullOrEmpty(r.Password) ? ModText.T("pw_none") : r.Password)
-                : ModText.T("pw_unavailable");
+            string pw = !r.HasPasswordAttribute ? ModText.T("pw_unavailable")
+                : string.IsNullOrEmpty(r.Password) ? ModText.T("pw_none") : r.Password;
             SetText(_dWorld, WorldOf(r), true);
             SetText(_dHost, ModText.T("host_label") + HostOf(r), true);
             SetText(_dCode, ModText.T("code_caption") + Sep() + r.JoinCode, true);
@@ -1061,8 +1011,7 @@ namespace BigWalkPublicLobbies
             if (_root != null) return true;
             _cards.Clear();
             _scrollbar = null;
-            _search = null;
-
+            // 没有模板按钮（如 F5 打开）时先兜底捕获屏幕上的字体
             if (UiStyle.Font == null)
             {
                 try { UiStyle.Capture(null); }
@@ -1071,22 +1020,21 @@ namespace BigWalkPublicLobbies
 
             Transform canvas = FindCanvas();
             if (canvas == null) return false;
-
             RectTransform rootRt;
             try
             {
                 _root = new GameObject("PublicLobbyPanel", typeof(RectTransform));
                 rootRt = _root.GetComponent<RectTransform>();
                 rootRt.SetParent(canvas, false);
-                Place(rootRt, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-                Image bg = _root.AddComponent<Image>();
-                bg.color = BackdropColor;
+                Place(rootRt, 0f, 0f, 1f, 1f);
+                _root.AddComponent<Image>().color = BackdropColor;
                 rootRt.SetAsLastSibling();
             }
             catch (Exception e)
             {
                 DebugLog.Warn("[UI] 创建面板根物体失败: " + e.Message);
-                if (_root != null) { try { UnityEngine.Object.Destroy(_root); } catch (Exception de) { DebugLog.Debug("[UI] 销毁残缺面板失败: " + de.Message); } }
+                try { if (_root != null) UnityEngine.Object.Destroy(_root); }
+                catch (Exception de) { DebugLog.Debug("[UI] 销毁残缺面板失败: " + de.Message); }
                 _root = null;
                 return false;
             }
@@ -1096,14 +1044,12 @@ namespace BigWalkPublicLobbies
             try { BuildList(rootRt); }
             catch (Exception e) { DebugLog.Warn("[UI] 搭建房间列表失败: " + e.Message); }
             try { BuildDetail(rootRt); }
-            catch (Exception e) { DebugLog.Warn("[UI] 搭建详情栏失败: " + e.Message); }
-            try { BuildFooter(rootRt); }
-            catch (Exception e) { DebugLog.Warn("[UI] 搭建底部按钮失败: " + e.Message); }
-
+            catch (Exception e) { DebugLog.Warn("[UI] 搭建详情栏/底部按钮失败: " + e.Message); }
             DebugLog.Info($"[UI] 已搭建公开房间面板（挂在 {canvas.name} 下，卡片槽位 {_cards.Count} 个）");
             return true;
         }
 
+        // 主菜单所在 Canvas → 任一 Canvas → 新建 BWPL_Canvas
         private static Transform FindCanvas()
         {
             try
@@ -1113,50 +1059,37 @@ namespace BigWalkPublicLobbies
                 if (c == null) c = UnityEngine.Object.FindObjectOfType<Canvas>();
                 if (c != null) return c.transform;
                 GameObject go = new GameObject("BWPL_Canvas", typeof(RectTransform));
-                Canvas own = go.AddComponent<Canvas>();
-                own.sortingOrder = 100;
+                go.AddComponent<Canvas>().sortingOrder = 100;
                 DebugLog.Info("[UI] 场景中没有 Canvas，已新建 BWPL_Canvas");
                 return go.transform;
             }
-            catch (Exception e)
-            {
-                DebugLog.Warn("[UI] 查找/创建 Canvas 失败: " + e.Message);
-                return null;
-            }
+            catch (Exception e) { DebugLog.Warn("[UI] 查找/创建 Canvas 失败: " + e.Message); return null; }
         }
 
         private void BuildHeader(Transform root)
         {
-            _title = Label("Title", root, ModText.T("title"), 52f, TextAlignmentOptions.MidlineLeft, UiStyle.AccentYellow, false,
-                new Vector2(0.03f, 0.89f), new Vector2(0.60f, 0.97f));
+            _title = Label("Title", root, ModText.T("title"), 52f, TextAlignmentOptions.MidlineLeft, UiStyle.AccentYellow, false, 0.03f, 0.89f, 0.60f, 0.97f);
 
-            // 搜索框：TMP_InputField + 文本 / 占位文本
+            // 搜索框：TMP_InputField + 文本「Text」/ 占位文本「Placeholder」
             GameObject sf = new GameObject("SearchField", typeof(RectTransform));
             RectTransform sfRt = sf.GetComponent<RectTransform>();
             sfRt.SetParent(root, false);
-            Place(sfRt, new Vector2(0.03f, 0.81f), new Vector2(0.40f, 0.87f), Vector2.zero, Vector2.zero);
+            Place(sfRt, 0.03f, 0.81f, 0.40f, 0.87f);
             Image sfBg = sf.AddComponent<Image>();
             sfBg.color = PaneColor;
-            _search = sf.AddComponent<TMP_InputField>();
-            _search.targetGraphic = sfBg;
-            _searchText = Label("Text", sfRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false,
-                Vector2.zero, Vector2.one);
-            _placeholder = Label("Placeholder", sfRt, ModText.T("search_ph"), 28f, TextAlignmentOptions.MidlineLeft, InkDim, false,
-                Vector2.zero, Vector2.one);
-            _search.textComponent = _searchText;
-            _search.placeholder = _placeholder;
-            _search.text = _filterText;   // 重建时沿用筛选词（监听器尚未挂上）
-            _search.onValueChanged.AddListener(UiDelegates.Ua1(OnSearchChanged));
+            TMP_InputField field = sf.AddComponent<TMP_InputField>();
+            field.targetGraphic = sfBg;
+            _searchText = Label("Text", sfRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false, 0f, 0f, 1f, 1f);
+            _placeholder = Label("Placeholder", sfRt, ModText.T("search_ph"), 28f, TextAlignmentOptions.MidlineLeft, InkDim, false, 0f, 0f, 1f, 1f);
+            field.textComponent = _searchText;
+            field.placeholder = _placeholder;
+            field.text = _filterText;   // 重建时沿用筛选词（监听器尚未挂上）
+            field.onValueChanged.AddListener(UiDelegates.Ua1(OnSearchChanged));
 
-            GameObject lang = MakeButton(root, "LangToggle", "", 28f, OnLangToggle, out _langLabel,
-                new Vector2(0.42f, 0.81f), new Vector2(0.62f, 0.87f));
-            if (lang != null) WriteLangLabel(true);
-
-            MakeButton(root, "RefreshButton", ModText.T("refresh"), 28f, OnRefresh, out _refreshLabel,
-                new Vector2(0.64f, 0.81f), new Vector2(0.78f, 0.87f));
-
-            _status = Label("Status", root, "", 26f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false,
-                new Vector2(0.03f, 0.76f), new Vector2(0.97f, 0.80f));
+            if (MakeButton(root, "LangToggle", "", 28f, OnLangToggle, out _langLabel, 0.42f, 0.81f, 0.62f, 0.87f) != null)
+                WriteLangLabel(true);
+            MakeButton(root, "RefreshButton", ModText.T("refresh"), 28f, OnRefresh, out _refreshLabel, 0.64f, 0.81f, 0.78f, 0.87f);
+            _status = Label("Status", root, "", 26f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false, 0.03f, 0.76f, 0.97f, 0.80f);
         }
 
         private void BuildList(Transform root)
@@ -1164,7 +1097,7 @@ namespace BigWalkPublicLobbies
             GameObject area = new GameObject("RoomList", typeof(RectTransform));
             RectTransform areaRt = area.GetComponent<RectTransform>();
             areaRt.SetParent(root, false);
-            Place(areaRt, new Vector2(0.03f, 0.12f), new Vector2(0.62f, 0.74f), Vector2.zero, Vector2.zero);
+            Place(areaRt, 0.03f, 0.12f, 0.62f, 0.74f);
 
             // 槽位数 = 列表区高度能放下的整卡数
             float height = 0f;
@@ -1172,24 +1105,23 @@ namespace BigWalkPublicLobbies
             catch (Exception e) { DebugLog.Debug("[UI] 读取列表区高度失败: " + e.Message); }
             int slots = height > CardHeight ? (int)((height + CardGap) / (CardHeight + CardGap)) : FallbackSlots;
             slots = Math.Max(1, Math.Min(12, slots));
-
             for (int i = 0; i < slots; i++)
             {
                 try { BuildCard(areaRt, i); }
                 catch (Exception e) { DebugLog.Warn("[UI] 创建卡片 " + i + " 失败: " + e.Message); }
             }
 
-            // 滚动条（房间多于槽位时启用）
+            // 滚动条（房间多于槽位时启用），贴列表区右边
             GameObject sbGo = new GameObject("Scrollbar", typeof(RectTransform));
             RectTransform sbRt = sbGo.GetComponent<RectTransform>();
             sbRt.SetParent(areaRt, false);
-            Place(sbRt, new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(-ScrollbarWidth, 0f), Vector2.zero);
-            Image track = sbGo.AddComponent<Image>();
-            track.color = PaneColor;
+            Place(sbRt, 1f, 0f, 1f, 1f);
+            sbRt.offsetMin = new Vector2(-ScrollbarWidth, 0f);
+            sbGo.AddComponent<Image>().color = PaneColor;
             GameObject handle = new GameObject("Handle", typeof(RectTransform));
             RectTransform hRt = handle.GetComponent<RectTransform>();
             hRt.SetParent(sbRt, false);
-            Place(hRt, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+            Place(hRt, 0f, 0f, 1f, 1f);
             Image hImg = handle.AddComponent<Image>();
             hImg.color = UiStyle.AccentYellow;
             _scrollbar = sbGo.AddComponent<Scrollbar>();
@@ -1199,16 +1131,11 @@ namespace BigWalkPublicLobbies
             _scrollbar.onValueChanged.AddListener(UiDelegates.Ua1f(OnScroll));
             sbGo.SetActive(false);
 
-            _loading = Label("Loading", areaRt, ModText.T("loading"), 34f, TextAlignmentOptions.Center, InkDim, false,
-                new Vector2(0f, 0.4f), new Vector2(1f, 0.6f));
-
-            // 空状态（叠在列表区中下部；只有自己房间时卡片在顶部，二者并存）
-            _emptyTitle = Label("EmptyTitle", areaRt, ModText.T("empty_title"), 36f, TextAlignmentOptions.Center, UiStyle.InkPrimary, false,
-                new Vector2(0f, 0.50f), new Vector2(1f, 0.62f));
-            _emptyReason = Label("EmptyReason", areaRt, "", 28f, TextAlignmentOptions.Center, UiStyle.InkPrimary, true,
-                new Vector2(0f, 0.38f), new Vector2(1f, 0.50f));
-            _emptyHint = Label("EmptyHint", areaRt, "", 24f, TextAlignmentOptions.Center, InkDim, true,
-                new Vector2(0f, 0.22f), new Vector2(1f, 0.38f));
+            _loading = Label("Loading", areaRt, ModText.T("loading"), 34f, TextAlignmentOptions.Center, InkDim, false, 0f, 0.40f, 1f, 0.60f);
+            // 空状态叠在列表区中下部（只列出自己房间时，卡片在顶部，二者并存）
+            _emptyTitle = Label("EmptyTitle", areaRt, ModText.T("empty_title"), 36f, TextAlignmentOptions.Center, UiStyle.InkPrimary, false, 0f, 0.50f, 1f, 0.62f);
+            _emptyReason = Label("EmptyReason", areaRt, "", 28f, TextAlignmentOptions.Center, UiStyle.InkPrimary, true, 0f, 0.38f, 1f, 0.50f);
+            _emptyHint = Label("EmptyHint", areaRt, "", 24f, TextAlignmentOptions.Center, InkDim, true, 0f, 0.22f, 1f, 0.38f);
             SetActive(_loading, false);
             SetActive(_emptyTitle, false);
             SetActive(_emptyReason, false);
@@ -1221,87 +1148,79 @@ namespace BigWalkPublicLobbies
             GameObject card = UiStyle.CreateOverlayButton(listRt, "Card" + i, () => SelectSlot(slot), true);
             if (card == null) { DebugLog.Warn("[UI] 卡片按钮创建失败（CreateOverlayButton 返回 null）: Card" + i); return; }
             RectTransform rt = card.GetComponent<RectTransform>();
-            float top = -i * (CardHeight + CardGap);
             if (rt != null)
-                Place(rt, new Vector2(0f, 1f), new Vector2(1f, 1f),
-                    new Vector2(0f, top - CardHeight), new Vector2(-(ScrollbarWidth + 8f), top));
+            {
+                // 顶端对齐、固定高度，右侧给滚动条留位
+                float top = -i * (CardHeight + CardGap);
+                Place(rt, 0f, 1f, 1f, 1f);
+                rt.offsetMin = new Vector2(0f, top - CardHeight);
+                rt.offsetMax = new Vector2(-(ScrollbarWidth + 8f), top);
+            }
 
             var c = new CardSlot { Go = card, Bg = card.GetComponent<Image>() };
             if (c.Bg != null) c.BgColor = c.Bg.color;
-            c.World = Label("World", card.transform, "", 30f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false,
-                new Vector2(0f, 0.5f), new Vector2(0.64f, 1f));
-            c.Players = Label("Players", card.transform, "", 24f, TextAlignmentOptions.MidlineRight, UiStyle.AccentYellow, false,
-                new Vector2(0.64f, 0.5f), new Vector2(0.80f, 1f));
-            c.Host = Label("Host", card.transform, "", 22f, TextAlignmentOptions.MidlineLeft, InkDim, false,
-                new Vector2(0f, 0f), new Vector2(0.46f, 0.5f));
-            c.Code = Label("Code", card.transform, "", 22f, TextAlignmentOptions.MidlineLeft, InkDim, false,
-                new Vector2(0.46f, 0f), new Vector2(0.80f, 0.5f));
-            MakeButton(card.transform, "JoinShort", ModText.T("join_short"), 26f,
-                () => { SelectSlot(slot); JoinSelected(); }, out c.Join,
-                new Vector2(0.82f, 0.18f), new Vector2(0.98f, 0.82f));
+            Transform t = card.transform;
+            c.World = Label("World", t, "", 30f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false, 0f, 0.5f, 0.64f, 1f);
+            c.Players = Label("Players", t, "", 24f, TextAlignmentOptions.MidlineRight, UiStyle.AccentYellow, false, 0.64f, 0.5f, 0.80f, 1f);
+            c.Host = Label("Host", t, "", 22f, TextAlignmentOptions.MidlineLeft, InkDim, false, 0f, 0f, 0.46f, 0.5f);
+            c.Code = Label("Code", t, "", 22f, TextAlignmentOptions.MidlineLeft, InkDim, false, 0.46f, 0f, 0.80f, 0.5f);
+            MakeButton(t, "JoinShort", ModText.T("join_short"), 26f, () => { SelectSlot(slot); JoinSelected(); }, out c.Join,
+                0.82f, 0.18f, 0.98f, 0.82f);
             card.SetActive(false);
             _cards.Add(c);
         }
 
+        // 右侧详情栏 + 底部「加入房间」「返回」
         private void BuildDetail(Transform root)
         {
             GameObject pane = new GameObject("Detail", typeof(RectTransform));
             RectTransform paneRt = pane.GetComponent<RectTransform>();
             paneRt.SetParent(root, false);
-            Place(paneRt, new Vector2(0.65f, 0.12f), new Vector2(0.97f, 0.74f), Vector2.zero, Vector2.zero);
-            Image bg = pane.AddComponent<Image>();
-            bg.color = PaneColor;
+            Place(paneRt, 0.65f, 0.12f, 0.97f, 0.74f);
+            pane.AddComponent<Image>().color = PaneColor;
 
-            _dWorld = Label("DetailWorld", paneRt, "", 36f, TextAlignmentOptions.TopLeft, UiStyle.InkPrimary, true,
-                new Vector2(0.05f, 0.72f), new Vector2(0.95f, 0.95f));
-            _dHost = Label("DetailHost", paneRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false,
-                new Vector2(0.05f, 0.56f), new Vector2(0.95f, 0.68f));
-            _dCode = Label("DetailCode", paneRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false,
-                new Vector2(0.05f, 0.42f), new Vector2(0.95f, 0.54f));
-            _dPassword = Label("DetailPassword", paneRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.AccentYellow, true,
-                new Vector2(0.05f, 0.24f), new Vector2(0.95f, 0.40f));
+            _dWorld = Label("DetailWorld", paneRt, "", 36f, TextAlignmentOptions.TopLeft, UiStyle.InkPrimary, true, 0.05f, 0.72f, 0.95f, 0.95f);
+            _dHost = Label("DetailHost", paneRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false, 0.05f, 0.56f, 0.95f, 0.68f);
+            _dCode = Label("DetailCode", paneRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.InkPrimary, false, 0.05f, 0.42f, 0.95f, 0.54f);
+            _dPassword = Label("DetailPassword", paneRt, "", 28f, TextAlignmentOptions.MidlineLeft, UiStyle.AccentYellow, true, 0.05f, 0.24f, 0.95f, 0.40f);
+
+            MakeButton(root, "JoinButton", ModText.T("join"), 32f, JoinSelected, out _joinLabel, 0.65f, 0.03f, 0.80f, 0.10f);
+            MakeButton(root, "BackButton", ModText.T("back"), 32f, Hide, out _backLabel, 0.82f, 0.03f, 0.97f, 0.10f);
         }
 
-        private void BuildFooter(Transform root)
-        {
-            MakeButton(root, "JoinButton", ModText.T("join"), 32f, JoinSelected, out _joinLabel,
-                new Vector2(0.65f, 0.03f), new Vector2(0.80f, 0.10f));
-            MakeButton(root, "BackButton", ModText.T("back"), 32f, Hide, out _backLabel,
-                new Vector2(0.82f, 0.03f), new Vector2(0.97f, 0.10f));
-        }
-
-        // ------------------------------------------------ 小工具
+        // ------------------------------------------------ 控件小工具
 
         private static GameObject MakeButton(Transform parent, string name, string text, float size, Action onClick,
-            out TMP_Text label, Vector2 aMin, Vector2 aMax)
+            out TMP_Text label, float x0, float y0, float x1, float y1)
         {
             label = null;
             GameObject b = UiStyle.CreateOverlayButton(parent, name, onClick, true);
             if (b == null) { DebugLog.Warn("[UI] 按钮创建失败（CreateOverlayButton 返回 null）: " + name); return null; }
             RectTransform rt = b.GetComponent<RectTransform>();
-            if (rt != null) Place(rt, aMin, aMax, Vector2.zero, Vector2.zero);
+            if (rt != null) Place(rt, x0, y0, x1, y1);
             label = UiStyle.OverlayLabel(b, text, size, UiStyle.InkPrimary);
             if (label == null) DebugLog.Warn("[UI] 按钮文字创建失败（OverlayLabel 返回 null）: " + name);
             return b;
         }
 
         private static TMP_Text Label(string name, Transform parent, string text, float size, TextAlignmentOptions align,
-            Color color, bool wrap, Vector2 aMin, Vector2 aMax)
+            Color color, bool wrap, float x0, float y0, float x1, float y1)
         {
             TMP_Text t = UiStyle.CreateLabel(name, parent, text, size, align, color, wrap, 8f);
             if (t == null) { DebugLog.Warn("[UI] 文本创建失败（CreateLabel 返回 null）: " + name); return null; }
             if (!wrap) t.overflowMode = TextOverflowModes.Ellipsis;
-            Place(t.rectTransform, aMin, aMax, Vector2.zero, Vector2.zero);
+            Place(t.rectTransform, x0, y0, x1, y1);
             return t;
         }
 
-        private static void Place(RectTransform rt, Vector2 aMin, Vector2 aMax, Vector2 offMin, Vector2 offMax)
+        // 锚点框 (x0,y0)-(x1,y1)，偏移清零
+        private static void Place(RectTransform rt, float x0, float y0, float x1, float y1)
         {
-            rt.anchorMin = aMin;
-            rt.anchorMax = aMax;
+            rt.anchorMin = new Vector2(x0, y0);
+            rt.anchorMax = new Vector2(x1, y1);
             rt.pivot = new Vector2(0.5f, 0.5f);
-            rt.offsetMin = offMin;
-            rt.offsetMax = offMax;
+            rt.offsetMin = Vector2.zero;
+            rt.offsetMax = Vector2.zero;
         }
     }
 }

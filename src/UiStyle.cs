@@ -51,8 +51,7 @@ namespace BigWalkPublicLobbies
         private static readonly Queue<string> _pendingOsFonts = new Queue<string>();  // 待建资产的系统字体
         private static readonly Dictionary<string, UnityEngine.Font> _osFonts = new Dictionary<string, UnityEngine.Font>();
         private static HashSet<string> _installed;        // 系统已装字体（建资产失败的会被移出）
-        private static readonly Queue<uint> _glyphQueue = new Queue<uint>();          // 待预载的房间字符
-        private static readonly HashSet<uint> _glyphQueued = new HashSet<uint>();
+        private static readonly Queue<uint> _glyphQueue = new Queue<uint>();          // 待预载的房间字符（不重复）
 
         // ------------------------------------------------ 模板 / 字体捕获
 
@@ -119,7 +118,7 @@ namespace BigWalkPublicLobbies
                 SetText(tmp, text, size, color);
                 return go;
             }
-            catch (Exception e) { DebugLog.Warn("[UI] 创建按钮失败（" + name + "）: " + e.Message); Object.Destroy(go); return null; }
+            catch (Exception e) { DebugLog.Warn("[UI] 创建按钮失败（" + name + "）: " + e.Message); if (go != null) Object.Destroy(go); return null; }
         }
 
         /// <summary>在 target 的同级、紧挨其前（先画 = 在其下方）放一块色环：锚点/轴心与 target 相同、
@@ -216,7 +215,7 @@ namespace BigWalkPublicLobbies
                 tmp.margin = new Vector4(margin, margin, margin, margin);
                 return tmp;
             }
-            catch (Exception e) { DebugLog.Warn("[UI] 创建文字失败（" + name + "）: " + e.Message); Object.Destroy(go); return null; }
+            catch (Exception e) { DebugLog.Warn("[UI] 创建文字失败（" + name + "）: " + e.Message); if (go != null) Object.Destroy(go); return null; }
         }
 
         /// <summary>给文字套上游戏字体（兜底字体挂在字体资产上，随之生效）。</summary>
@@ -240,8 +239,7 @@ namespace BigWalkPublicLobbies
                 if (Font == null) return;
                 ModText.LangGroup group = ModText.CurrentGroup;
                 if (_ensuredFont == Font && _ensuredGroup == group) return;
-                _ensuredFont = Font;
-                _ensuredGroup = group;
+                _ensuredFont = Font; _ensuredGroup = group;
 
                 string sample = Samples[(int)group];
                 if (HasAll(sample, c => Font.HasCharacter(c, true, true))) return;   // 游戏字体（含兜底）已覆盖
@@ -299,10 +297,8 @@ namespace BigWalkPublicLobbies
             {
                 foreach (var cp in codePoints)
                 {
-                    if (cp < 0x80 || _glyphQueued.Contains(cp)) continue;   // ASCII 游戏字体必有
-                    if (Font != null && HasGlyph(Font, cp, 0)) continue;
-                    _glyphQueued.Add(cp);
-                    _glyphQueue.Enqueue(cp);
+                    if (cp < 0x80 || _glyphQueue.Contains(cp)) continue;   // ASCII 游戏字体必有
+                    if (Font == null || !HasGlyph(Font, cp, 0)) _glyphQueue.Enqueue(cp);
                 }
             }
             catch (Exception e) { DebugLog.Warn("[UI] 房间文字排队预载失败: " + e.Message); }
@@ -324,20 +320,16 @@ namespace BigWalkPublicLobbies
                 {
                     TMP_FontAsset fb = table[i];
                     if (fb == null || fb.atlasPopulationMode != AtlasPopulationMode.Dynamic) continue;
-                    uint[] still;
-                    fb.TryAddCharacters(missing, out still);
+                    fb.TryAddCharacters(missing, out uint[] still);
                     missing = still ?? new uint[0];
                 }
 
                 foreach (var cp in missing)
                 {
                     string os = OsFontFor(cp);
-                    if (os != null && QueueOsFont(os)) { _glyphQueue.Enqueue(cp); continue; }   // 等字体建好
-                    _glyphQueued.Remove(cp);
-                    DebugLog.Debug("[UI] 没有能显示 U+" + cp.ToString("X4") + " 的字体，放弃预载");
+                    if (os != null && QueueOsFont(os)) _glyphQueue.Enqueue(cp);   // 等字体建好再试
+                    else DebugLog.Debug("[UI] 没有能显示 U+" + cp.ToString("X4") + " 的字体，放弃预载");
                 }
-                foreach (var cp in batch)
-                    if (Array.IndexOf(missing, cp) < 0) _glyphQueued.Remove(cp);
             }
             catch (Exception e) { DebugLog.Warn("[UI] 房间文字预载失败: " + e.Message); }
         }
@@ -365,7 +357,7 @@ namespace BigWalkPublicLobbies
                         removed++;
             }
             catch (Exception e) { DebugLog.Warn("[UI] 摘除兜底字体失败: " + e.Message); }
-            _added.Clear(); _pendingOsFonts.Clear(); _glyphQueue.Clear(); _glyphQueued.Clear(); _osFonts.Clear();
+            _added.Clear(); _pendingOsFonts.Clear(); _glyphQueue.Clear(); _osFonts.Clear();
             _installed = null;
             _ensuredFont = null;
             _buttonTemplate = ButtonTextTemplate = null;
@@ -394,12 +386,7 @@ namespace BigWalkPublicLobbies
             DebugLog.Info("[UI] 已为游戏字体 " + Font.name + " 添加兜底字体 " + asset.name + "（" + why + "）");
         }
 
-        private static bool HasAll(string sample, Func<char, bool> has)
-        {
-            foreach (char c in sample)
-                if (!char.IsWhiteSpace(c) && !has(c)) return false;
-            return true;
-        }
+        private static bool HasAll(string sample, Func<char, bool> has) => sample.All(c => char.IsWhiteSpace(c) || has(c));
 
         // In the asset or a fallback's table already, without adding anything (depth-limited
         // against fallback cycles).
