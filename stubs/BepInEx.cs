@@ -11,7 +11,7 @@ using System.Text;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version)
@@ -32,14 +32,9 @@ namespace BepInEx.Logging
     /// <summary>Writes "[Level  :Source] text" lines to stdout, the level padded to 7 characters.</summary>
     public class ManualLogSource
     {
-        private static readonly object Gate = new object();
+        private readonly string _source;
 
-        public ManualLogSource(string sourceName)
-        {
-            SourceName = sourceName;
-        }
-
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _source = sourceName; }
 
         public void LogInfo(object data) { Write("Info", data); }
         public void LogWarning(object data) { Write("Warning", data); }
@@ -48,71 +43,49 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            string line = "[" + level.PadRight(7) + ":" + SourceName + "] " + (data == null ? "" : data.ToString());
-            lock (Gate)
-            {
-                Console.Out.WriteLine(line);
-                Console.Out.Flush();
-            }
+            Console.Out.WriteLine("[" + level.PadRight(7) + ":" + _source + "] " + data);
         }
     }
 }
 
 namespace BepInEx.Configuration
 {
-    /// <summary>One setting of a config file: its place, its description and its current value.</summary>
+    /// <summary>One setting of a config file: its place, its description and its current value
+    /// (bool or int).</summary>
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, string section, string key, Type settingType,
-            object defaultValue, string description)
-        {
-            ConfigFile = configFile;
-            Section = section;
-            Key = key;
-            SettingType = settingType;
-            DefaultValue = defaultValue;
-            Description = description;
-        }
+        internal ConfigFile Owner;
+        internal string Section, Key, Description;
+        internal object DefaultValue;
 
-        public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
-        public string Description { get; }
-
-        public abstract object BoxedValue { get; set; }
-
-        /// <summary>The value as written in the file.</summary>
-        public string GetSerializedValue()
-        {
-            return ConfigValues.Serialize(SettingType, BoxedValue);
-        }
+        internal abstract object BoxedValue { get; set; }
 
         /// <summary>Parses a value as written in the file and sets it; a value that does not parse
         /// is reported and ignored.</summary>
         public void SetSerializedValue(string value)
         {
-            object parsed;
-            if (!ConfigValues.TryParse(SettingType, value, out parsed))
-            {
-                ConfigFile.Logger.LogWarning("Config value of setting \"" + Section + "." + Key
-                    + "\" could not be parsed and will be ignored: " + value);
-                return;
-            }
-            BoxedValue = parsed;
+            object parsed = Parse(DefaultValue.GetType(), value);
+            if (parsed != null) BoxedValue = parsed;
+            else ConfigFile.Logger.LogWarning("Config value of setting \"" + Section + "." + Key
+                + "\" could not be parsed and will be ignored: " + value);
+        }
+
+        internal static string Text(object value)
+        {
+            return value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        internal static object Parse(Type type, string text)
+        {
+            text = (text ?? "").Trim();
+            if (type == typeof(bool)) return bool.TryParse(text, out bool b) ? b : null;
+            return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : null;
         }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-
-        internal ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, string description)
-            : base(configFile, section, key, typeof(T), defaultValue, description)
-        {
-            _value = defaultValue;
-        }
 
         /// <summary>Raised after Value changed (sender = this entry); the file is saved first.</summary>
         public event EventHandler SettingChanged;
@@ -124,16 +97,12 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                ConfigFile.Save();
+                Owner.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
-        public override object BoxedValue
-        {
-            get { return _value; }
-            set { Value = (T)value; }
-        }
+        internal override object BoxedValue { get { return _value; } set { Value = (T)value; } }
 
         /// <summary>Sets the value read from the file, without saving or raising SettingChanged.</summary>
         internal void Load(T value) { _value = value; }
@@ -145,221 +114,77 @@ namespace BepInEx.Configuration
     {
         internal static readonly Logging.ManualLogSource Logger = new Logging.ManualLogSource("BepInEx");
 
+        private readonly string _path;
         private readonly BepInPlugin _owner;
-        private readonly Dictionary<(string, string), ConfigEntryBase> _entries = new Dictionary<(string, string), ConfigEntryBase>();
-        private readonly Dictionary<(string, string), string> _orphans = new Dictionary<(string, string), string>();
-        private readonly object _ioLock = new object();
+        private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        private readonly Dictionary<(string, string), string> _saved = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        internal ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
-            ConfigFilePath = Path.GetFullPath(configPath);
+            _path = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            if (!File.Exists(_path)) return;
+            string section = "";
+            foreach (string raw in File.ReadAllLines(_path))
+            {
+                string line = raw.Trim();
+                int eq = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (!line.StartsWith("#") && eq > 0) _saved[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+            }
         }
-
-        public string ConfigFilePath { get; }
 
         /// <summary>The entry bound at section/key; KeyNotFoundException when none is.</summary>
         public ConfigEntryBase this[string section, string key]
         {
             get
             {
-                lock (_ioLock)
-                {
-                    ConfigEntryBase entry;
-                    if (_entries.TryGetValue((section, key), out entry)) return entry;
-                }
-                throw new KeyNotFoundException("No setting \"" + key + "\" in section \"" + section + "\" of " + ConfigFilePath);
+                return _entries.FirstOrDefault(e => e.Section == section && e.Key == key)
+                    ?? throw new KeyNotFoundException("No setting \"" + key + "\" in section \"" + section + "\" of " + _path);
             }
         }
 
+        /// <summary>An entry with the value the file has for it, else the default; saves the file.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (string.IsNullOrEmpty(section)) throw new ArgumentException("Section is empty", nameof(section));
-            if (string.IsNullOrEmpty(key)) throw new ArgumentException("Key is empty", nameof(key));
-            if (!ConfigValues.IsSupported(typeof(T)))
-                throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system");
-
-            ConfigEntry<T> entry;
-            lock (_ioLock)
+            var entry = new ConfigEntry<T> { Owner = this, Section = section, Key = key, Description = description, DefaultValue = defaultValue };
+            entry.Load(defaultValue);
+            if (_saved.TryGetValue((section, key), out string saved))
             {
-                ConfigEntryBase existing;
-                if (_entries.TryGetValue((section, key), out existing))
-                {
-                    var typed = existing as ConfigEntry<T>;
-                    if (typed == null)
-                        throw new ArgumentException("Setting \"" + section + "." + key + "\" is already bound with type " + existing.SettingType);
-                    return typed;
-                }
-
-                entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-                string saved;
-                if (_orphans.TryGetValue((section, key), out saved))
-                {
-                    _orphans.Remove((section, key));
-                    object parsed;
-                    if (ConfigValues.TryParse(typeof(T), saved, out parsed)) entry.Load((T)parsed);
-                    else Logger.LogWarning("Config value of setting \"" + section + "." + key
-                        + "\" could not be parsed, the default is used: " + saved);
-                }
-                _entries[(section, key)] = entry;
+                _saved.Remove((section, key));
+                object parsed = ConfigEntryBase.Parse(typeof(T), saved);
+                if (parsed != null) entry.Load((T)parsed);
+                else Logger.LogWarning("Config value of setting \"" + section + "." + key + "\" could not be parsed, the default is used: " + saved);
             }
+            _entries.Add(entry);
             Save();
             return entry;
         }
 
-        /// <summary>Reads the file again: bound entries take the saved values (raising SettingChanged
-        /// when they differ), others are kept for a later Bind.</summary>
-        public void Reload()
-        {
-            var values = new Dictionary<(string, string), string>();
-            lock (_ioLock)
-            {
-                string section = "";
-                foreach (string raw in File.ReadAllLines(ConfigFilePath, Encoding.UTF8))
-                {
-                    string line = raw.Trim();
-                    if (line.Length == 0 || line.StartsWith("#")) continue;
-                    if (line.StartsWith("[") && line.EndsWith("]"))
-                    {
-                        section = line.Substring(1, line.Length - 2).Trim();
-                        continue;
-                    }
-                    int eq = line.IndexOf('=');
-                    if (eq <= 0) continue;
-                    values[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
-                }
-            }
-
-            foreach (var kv in values)
-            {
-                ConfigEntryBase entry;
-                lock (_ioLock)
-                {
-                    if (!_entries.TryGetValue(kv.Key, out entry)) { _orphans[kv.Key] = kv.Value; continue; }
-                }
-                // A changed value is saved and raises SettingChanged, as setting Value does.
-                entry.SetSerializedValue(kv.Value);
-            }
-        }
-
         public void Save()
         {
-            lock (_ioLock)
+            var sb = new StringBuilder();
+            if (_owner != null)
+                sb.Append("## Settings file was created by plugin ").Append(_owner.Name).Append(" v").Append(_owner.Version).Append('\n')
+                  .Append("## Plugin GUID: ").Append(_owner.GUID).Append("\n\n");
+            var sections = _entries.Select(e => e.Section).Concat(_saved.Keys.Select(k => k.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
+            foreach (string section in sections)
             {
-                var sb = new StringBuilder();
-                if (_owner != null)
+                sb.Append('[').Append(section).Append("]\n\n");
+                foreach (var entry in _entries.Where(e => e.Section == section).OrderBy(e => e.Key, StringComparer.Ordinal))
                 {
-                    sb.Append("## Settings file was created by plugin ").Append(_owner.Name)
-                      .Append(" v").Append(_owner.Version).Append('\n');
-                    sb.Append("## Plugin GUID: ").Append(_owner.GUID).Append('\n');
-                    sb.Append('\n');
+                    if (!string.IsNullOrEmpty(entry.Description))
+                        foreach (string d in entry.Description.Split('\n')) sb.Append("## ").Append(d).Append('\n');
+                    sb.Append("# Setting type: ").Append(entry.DefaultValue.GetType().Name).Append('\n');
+                    sb.Append("# Default value: ").Append(ConfigEntryBase.Text(entry.DefaultValue)).Append('\n');
+                    sb.Append(entry.Key).Append(" = ").Append(ConfigEntryBase.Text(entry.BoxedValue)).Append("\n\n");
                 }
-
-                var sections = _entries.Keys.Select(k => k.Item1)
-                    .Concat(_orphans.Keys.Select(k => k.Item1))
-                    .Distinct().OrderBy(s => s, StringComparer.Ordinal);
-                foreach (string section in sections)
-                {
-                    sb.Append('[').Append(section).Append("]\n\n");
-                    foreach (var entry in _entries.Values.Where(e => e.Section == section)
-                                 .OrderBy(e => e.Key, StringComparer.Ordinal))
-                    {
-                        if (!string.IsNullOrEmpty(entry.Description))
-                            foreach (string d in entry.Description.Replace("\r\n", "\n").Split('\n'))
-                                sb.Append("## ").Append(d).Append('\n');
-                        sb.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
-                        sb.Append("# Default value: ").Append(ConfigValues.Serialize(entry.SettingType, entry.DefaultValue)).Append('\n');
-                        sb.Append(entry.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
-                    }
-                    foreach (var orphan in _orphans.Where(o => o.Key.Item1 == section)
-                                 .OrderBy(o => o.Key.Item2, StringComparer.Ordinal))
-                        sb.Append(orphan.Key.Item2).Append(" = ").Append(orphan.Value).Append("\n\n");
-                }
-
-                string dir = Path.GetDirectoryName(ConfigFilePath);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                string tmp = ConfigFilePath + ".tmp";
-                File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
-                File.Move(tmp, ConfigFilePath, true);
+                foreach (var kept in _saved.Where(o => o.Key.Item1 == section).OrderBy(o => o.Key.Item2, StringComparer.Ordinal))
+                    sb.Append(kept.Key.Item2).Append(" = ").Append(kept.Value).Append("\n\n");
             }
-        }
-    }
-
-    /// <summary>Text form of the supported setting types (bool, int, float, string), invariant culture.</summary>
-    internal static class ConfigValues
-    {
-        public static bool IsSupported(Type t)
-        {
-            return t == typeof(bool) || t == typeof(int) || t == typeof(float) || t == typeof(string);
-        }
-
-        public static string Serialize(Type t, object value)
-        {
-            if (t == typeof(bool)) return (bool)value ? "true" : "false";
-            if (t == typeof(int)) return ((int)value).ToString(CultureInfo.InvariantCulture);
-            if (t == typeof(float)) return ((float)value).ToString(CultureInfo.InvariantCulture);
-            return Escape((string)value ?? "");
-        }
-
-        public static bool TryParse(Type t, string text, out object value)
-        {
-            value = null;
-            text = (text ?? "").Trim();
-            if (t == typeof(bool))
-            {
-                bool b;
-                if (!bool.TryParse(text, out b)) return false;
-                value = b;
-                return true;
-            }
-            if (t == typeof(int))
-            {
-                int i;
-                if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out i)) return false;
-                value = i;
-                return true;
-            }
-            if (t == typeof(float))
-            {
-                float f;
-                if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out f)) return false;
-                value = f;
-                return true;
-            }
-            if (t == typeof(string))
-            {
-                value = Unescape(text);
-                return true;
-            }
-            return false;
-        }
-
-        private static string Escape(string s)
-        {
-            return s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
-        }
-
-        private static string Unescape(string s)
-        {
-            var sb = new StringBuilder(s.Length);
-            for (int i = 0; i < s.Length; i++)
-            {
-                char c = s[i];
-                if (c != '\\' || i + 1 >= s.Length) { sb.Append(c); continue; }
-                char n = s[++i];
-                switch (n)
-                {
-                    case 'n': sb.Append('\n'); break;
-                    case 'r': sb.Append('\r'); break;
-                    case 't': sb.Append('\t'); break;
-                    default: sb.Append(n); break;
-                }
-            }
-            return sb.ToString();
+            Directory.CreateDirectory(Path.GetDirectoryName(_path));
+            File.WriteAllText(_path + ".tmp", sb.ToString());
+            File.Move(_path + ".tmp", _path, true);
         }
     }
 }
@@ -372,22 +197,14 @@ namespace BepInEx.Unity.IL2CPP
     /// <summary>Base of an IL2CPP plugin: the host constructs it and calls Load().</summary>
     public abstract class BasePlugin
     {
-        /// <summary>Environment variable naming the config folder; unset = BepInEx/config under
-        /// the working directory.</summary>
-        public const string ConfigDirVariable = "BWPL_CONFIG_DIR";
-
+        /// <summary>The config folder is BWPL_CONFIG_DIR, else BepInEx/config under the working directory.</summary>
         protected BasePlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            if (meta == null)
-                throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no [BepInPlugin] attribute");
-
             Log = new ManualLogSource(meta.Name);
-            string dir = Environment.GetEnvironmentVariable(ConfigDirVariable);
-            if (string.IsNullOrEmpty(dir))
-                dir = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-            Directory.CreateDirectory(dir);
-            Config = new ConfigFile(Path.Combine(dir, meta.GUID + ".cfg"), false, meta);
+            string dir = Environment.GetEnvironmentVariable("BWPL_CONFIG_DIR");
+            if (string.IsNullOrEmpty(dir)) dir = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+            Config = new ConfigFile(Path.Combine(dir, meta.GUID + ".cfg"), meta);
         }
 
         public ManualLogSource Log { get; }

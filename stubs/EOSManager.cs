@@ -20,16 +20,8 @@ namespace PlayEveryWare.EpicOnlineServices
 
         public PlatformInterface GetEOSPlatformInterface() { return _platform; }
 
-        public ProductUserId GetProductUserId() { return _platform != null ? _platform.LocalUserId : null; }
+        public ProductUserId GetProductUserId() { return _platform.LocalUserId; }
 
-        private void Update()
-        {
-            if (_platform != null) _platform.Tick();
-        }
-
-        private void OnDestroy()
-        {
-            if (Instance == this) Instance = null;
-        }
+        private void Update() { _platform.Tick(); }
     }
 }

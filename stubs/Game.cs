@@ -17,6 +17,22 @@ using UnityEngine.UI;
 internal static class GameLog
 {
     public static void Line(string text) { Console.Out.WriteLine("[Game] " + text); }
+
+    /// <summary>The EOS lobby interface, or null (logged) when EOS is not ready.</summary>
+    public static LobbyInterface Lobbies(string what)
+    {
+        EOSManager eos = EOSManager.Instance;
+        LobbyInterface lobbies = eos != null ? eos.GetEOSPlatformInterface().GetLobbyInterface() : null;
+        if (lobbies == null) Line(what + ": EOS is not ready");
+        return lobbies;
+    }
+
+    /// <summary>Adds a public string attribute to a pending lobby change.</summary>
+    public static Result AddAttribute(LobbyModification mod, string key, string value)
+    {
+        var options = new LobbyModificationAddAttributeOptions { Attribute = new AttributeData { Key = key, Value = new AttributeDataValue { AsUtf8 = value } } };
+        return mod.AddAttribute(ref options);
+    }
 }
 
 public class PrivateLobbyInfo
@@ -38,18 +54,11 @@ public class EOSPrivateLobbyManager : MonoBehaviour
 
     private void Awake() { Instance = this; }
 
-    private void OnDestroy() { if (Instance == this) Instance = null; }
-
     /// <summary>Adds a public string attribute to a pending lobby change.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAttribute(LobbyModification update, string attributeKey, string value)
     {
-        var options = new LobbyModificationAddAttributeOptions
-        {
-            Attribute = new AttributeData { Key = attributeKey, Value = new AttributeDataValue { AsUtf8 = value } },
-            Visibility = LobbyAttributeVisibility.Public
-        };
-        Result result = update.AddAttribute(ref options);
+        Result result = GameLog.AddAttribute(update, attributeKey, value);
         if (result != Result.Success) GameLog.Line("lobby attribute " + attributeKey + " not added: " + result);
     }
 
@@ -57,10 +66,9 @@ public class EOSPrivateLobbyManager : MonoBehaviour
     /// then writes its name and owner in one modification.</summary>
     public void HostLobby(string worldName, string ownerName)
     {
-        EOSManager eos = EOSManager.Instance;
-        LobbyInterface lobbies = eos != null && eos.GetEOSPlatformInterface() != null ? eos.GetEOSPlatformInterface().GetLobbyInterface() : null;
-        if (lobbies == null) { GameLog.Line("cannot host: EOS is not ready"); return; }
-        ProductUserId user = eos.GetProductUserId();
+        LobbyInterface lobbies = GameLog.Lobbies("cannot host");
+        if (lobbies == null) return;
+        ProductUserId user = EOSManager.Instance.GetProductUserId();
 
         if (!string.IsNullOrEmpty(currentLobbyID))
         {
@@ -77,24 +85,16 @@ public class EOSPrivateLobbyManager : MonoBehaviour
             LocalUserId = user,
             MaxLobbyMembers = (uint)Math.Max(1, PlayerCountSwapper.playerCount),
             PermissionLevel = LobbyPermissionLevel.Joinviapresence,
-            LobbyId = joinCode,
-            BucketId = "world"
+            LobbyId = joinCode
         };
         lobbies.CreateLobby(ref create, null, (ref CreateLobbyCallbackInfo info) =>
         {
-            if (info.ResultCode != Result.Success)
-            {
-                GameLog.Line("creating lobby " + joinCode + " failed: " + info.ResultCode);
-                return;
-            }
             currentLobbyID = info.LobbyId;
             CurrentLobbyInfo = new PrivateLobbyInfo { joinCode = joinCode, worldName = worldName, WorldOwnerUserName = ownerName };
             GameLog.Line("hosting world \"" + worldName + "\" with join code " + joinCode);
 
             var modOptions = new UpdateLobbyModificationOptions { LocalUserId = user, LobbyId = info.LobbyId };
-            LobbyModification mod;
-            Result r = lobbies.UpdateLobbyModification(ref modOptions, out mod);
-            if (r != Result.Success) { GameLog.Line("lobby modification failed: " + r); return; }
+            lobbies.UpdateLobbyModification(ref modOptions, out LobbyModification mod);
             UpdateAttribute(mod, "world_name", worldName);
             UpdateAttribute(mod, "world_username", ownerName);
             var update = new UpdateLobbyOptions { LobbyModificationHandle = mod };
@@ -124,58 +124,40 @@ public class EOSLobby : MonoBehaviour
     /// <summary>Searches; on completion foundLobbies is cleared once and gets one Add per result.</summary>
     public void FindLobbies(uint maxResults, Il2CppReferenceArray<LobbySearchSetParameterOptions> parameters)
     {
-        EOSManager eos = EOSManager.Instance;
-        LobbyInterface lobbies = eos != null && eos.GetEOSPlatformInterface() != null ? eos.GetEOSPlatformInterface().GetLobbyInterface() : null;
-        if (lobbies == null) { GameLog.Line("cannot search lobbies: EOS is not ready"); return; }
+        LobbyInterface lobbies = GameLog.Lobbies("cannot search lobbies");
+        if (lobbies == null) return;
 
         var createOptions = new CreateLobbySearchOptions { MaxResults = maxResults };
         LobbySearch search;
         Result r = lobbies.CreateLobbySearch(ref createOptions, out search);
         if (r != Result.Success) { GameLog.Line("lobby search not created: " + r); return; }
 
-        if (parameters != null)
+        for (int i = 0; i < parameters.Length; i++)
         {
-            for (int i = 0; i < parameters.Length; i++)
-            {
-                LobbySearchSetParameterOptions p = parameters[i];
-                Result pr = search.SetParameter(ref p);
-                if (pr != Result.Success) GameLog.Line("lobby search parameter " + i + " rejected: " + pr);
-            }
+            LobbySearchSetParameterOptions p = parameters[i];
+            Result pr = search.SetParameter(ref p);
+            if (pr != Result.Success) GameLog.Line("lobby search parameter " + i + " rejected: " + pr);
         }
 
-        var findOptions = new LobbySearchFindOptions { LocalUserId = eos.GetProductUserId() };
+        var findOptions = new LobbySearchFindOptions { LocalUserId = EOSManager.Instance.GetProductUserId() };
         search.Find(ref findOptions, null, (ref LobbySearchFindCallbackInfo info) =>
         {
-            if (foundLobbies == null) foundLobbies = new Il2CppSystem.Collections.Generic.List<LobbyDetails>();
             foundLobbies.Clear();
-            if (info.ResultCode == Result.Success)
+            var countOptions = new LobbySearchGetSearchResultCountOptions();
+            uint count = search.GetSearchResultCount(ref countOptions);
+            for (uint i = 0; i < count; i++)
             {
-                var countOptions = new LobbySearchGetSearchResultCountOptions();
-                uint count = search.GetSearchResultCount(ref countOptions);
-                for (uint i = 0; i < count; i++)
-                {
-                    var copyOptions = new LobbySearchCopySearchResultByIndexOptions { LobbyIndex = i };
-                    LobbyDetails details;
-                    if (search.CopySearchResultByIndex(ref copyOptions, out details) == Result.Success && details != null)
-                        foundLobbies.Add(details);
-                }
+                var copyOptions = new LobbySearchCopySearchResultByIndexOptions { LobbyIndex = i };
+                if (search.CopySearchResultByIndex(ref copyOptions, out LobbyDetails details) == Result.Success)
+                    foundLobbies.Add(details);
             }
-            else GameLog.Line("lobby search failed: " + info.ResultCode);
             search.Release();
         });
     }
 
     public void UpdateLobbyAttribute(string key, string value)
     {
-        Modify("update " + key, mod =>
-        {
-            var options = new LobbyModificationAddAttributeOptions
-            {
-                Attribute = new AttributeData { Key = key, Value = new AttributeDataValue { AsUtf8 = value } },
-                Visibility = LobbyAttributeVisibility.Public
-            };
-            return mod.AddAttribute(ref options);
-        });
+        Modify("update " + key, mod => GameLog.AddAttribute(mod, key, value));
     }
 
     public void RemoveAttribute(string key)
@@ -190,15 +172,12 @@ public class EOSLobby : MonoBehaviour
     private void Modify(string what, Func<LobbyModification, Result> change)
     {
         if (string.IsNullOrEmpty(currentLobbyId)) { GameLog.Line("lobby " + what + ": no current lobby"); return; }
-        EOSManager eos = EOSManager.Instance;
-        LobbyInterface lobbies = eos != null && eos.GetEOSPlatformInterface() != null ? eos.GetEOSPlatformInterface().GetLobbyInterface() : null;
-        if (lobbies == null) { GameLog.Line("lobby " + what + ": EOS is not ready"); return; }
+        LobbyInterface lobbies = GameLog.Lobbies("lobby " + what);
+        if (lobbies == null) return;
 
-        var modOptions = new UpdateLobbyModificationOptions { LocalUserId = eos.GetProductUserId(), LobbyId = currentLobbyId };
-        LobbyModification mod;
-        Result r = lobbies.UpdateLobbyModification(ref modOptions, out mod);
-        if (r != Result.Success) { GameLog.Line("lobby " + what + ": " + r); return; }
-        r = change(mod);
+        var modOptions = new UpdateLobbyModificationOptions { LocalUserId = EOSManager.Instance.GetProductUserId(), LobbyId = currentLobbyId };
+        lobbies.UpdateLobbyModification(ref modOptions, out LobbyModification mod);
+        Result r = change(mod);
         if (r == Result.Success)
         {
             var update = new UpdateLobbyOptions { LobbyModificationHandle = mod };
@@ -219,10 +198,8 @@ public static class LobbyDetailsExtensions
     {
         if (details == null || string.IsNullOrEmpty(key)) return null;
         var options = new LobbyDetailsCopyAttributeByKeyOptions { AttrKey = key };
-        Epic.OnlineServices.Lobby.Attribute? attribute;
-        if (details.CopyAttributeByKey(ref options, out attribute) != Result.Success || !attribute.HasValue) return null;
-        AttributeData data = attribute.Value.Data;
-        return data != null && data.Value != null ? data.Value.AsUtf8 : null;
+        return details.CopyAttributeByKey(ref options, out Epic.OnlineServices.Lobby.Attribute? attribute) == Result.Success
+            ? attribute.Value.Data.Value.AsUtf8 : null;
     }
 }
 
@@ -238,8 +215,6 @@ public class SaveManager : MonoBehaviour
     public SaveData currentData = new SaveData();
 
     private void Awake() { instance = this; }
-
-    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 /// <summary>The host's in-game page for changing the session password.</summary>
@@ -250,9 +225,8 @@ public class SessionPasswordMenu : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActionConfirm()
     {
-        string password = passwordField != null && passwordField.text != null ? passwordField.text : "";
-        if (SaveManager.instance != null) SaveManager.instance.currentData.password = password;
-        NetworkMinder.SetServerPassword(password);
+        SaveManager.instance.currentData.password = passwordField.text;
+        NetworkMinder.SetServerPassword(passwordField.text);
     }
 }
 
@@ -275,7 +249,7 @@ public class PasswordMenu : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
     {
-        if (passwordField != null) passwordField.text = "";
+        passwordField.text = "";
     }
 }
 
@@ -289,10 +263,8 @@ public class TitleMenu : MonoBehaviour
 
     private void ShowPage(string page)
     {
-        Transform startButtons = transform.Find("StartButtons");
-        if (startButtons != null) startButtons.gameObject.SetActive(false);
-        Transform target = transform.Find(page);
-        if (target != null) target.gameObject.SetActive(true);
+        transform.Find("StartButtons").gameObject.SetActive(false);
+        transform.Find(page).gameObject.SetActive(true);
     }
 }
 
@@ -305,31 +277,18 @@ public class HostMenuConfirm : MonoBehaviour
     /// <summary>Starts hosting a world with the given password and player count.</summary>
     public void StartHost(string worldName, string ownerName, string password, int players)
     {
-        if (SaveManager.instance != null) SaveManager.instance.currentData.password = password ?? "";
+        SaveManager.instance.currentData.password = password;
         PlayerCountSwapper.playerCount = players;
         NetworkServer.active = true;
-        if (EOSPrivateLobbyManager.Instance != null) EOSPrivateLobbyManager.Instance.HostLobby(worldName, ownerName);
-        else GameLog.Line("cannot host: no lobby manager");
+        EOSPrivateLobbyManager.Instance.HostLobby(worldName, ownerName);
     }
 }
 
+/// <summary>The game's 15 languages, numbered from 1 in the order the plugin's texts follow.</summary>
 public enum Language
 {
-    English = 1,
-    French,
-    Italian,
-    German,
-    Spanish,
-    ChineseSimplified,
-    Japanese,
-    Russian,
-    Korean,
-    PortugueseBrazil,
-    Polish,
-    Turkish,
-    Czech,
-    SpanishLatinAmerica,
-    ChineseTraditional
+    English = 1, French, Italian, German, Spanish, ChineseSimplified, Japanese, Russian, Korean,
+    PortugueseBrazil, Polish, Turkish, Czech, SpanishLatinAmerica, ChineseTraditional
 }
 
 public class LocalizationManager : MonoBehaviour
@@ -339,8 +298,6 @@ public class LocalizationManager : MonoBehaviour
     public Language currentLanguage = Language.English;
 
     private void Awake() { instance = this; }
-
-    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public static class PlayerCountSwapper
@@ -428,9 +385,6 @@ public static class TitleScene
     private static void Place(GameObject go, Vector2 size, Vector2 position)
     {
         RectTransform rt = go.GetComponent<RectTransform>();
-        rt.anchorMin = new Vector2(0.5f, 0.5f);
-        rt.anchorMax = new Vector2(0.5f, 0.5f);
-        rt.pivot = new Vector2(0.5f, 0.5f);
         rt.sizeDelta = size;
         rt.anchoredPosition = position;
     }
@@ -486,11 +440,9 @@ public static class TitleScene
         text.alignment = TextAlignmentOptions.Left;
         TextMeshProUGUI placeholder = Label(go.transform, "Placeholder", "Enter password", 36f);
         placeholder.alignment = TextAlignmentOptions.Left;
-        placeholder.fontStyle = FontStyles.Italic;
         placeholder.color = new Color(0.5f, 0.5f, 0.5f);
         field.textComponent = text;
         field.placeholder = placeholder;
-        field.text = "";
         return field;
     }
 }

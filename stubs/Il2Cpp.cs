@@ -2,8 +2,6 @@
 // pointer, reference arrays, delegate conversion and the IL2CPP List<T> whose _version the
 // plugin reads. Plain managed code; no IL2CPP runtime behind it.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
@@ -11,30 +9,28 @@ namespace Il2CppInterop.Runtime.InteropTypes
     public class Il2CppObjectBase
     {
         private static long _nextPointer = 0x10000;
-        private IntPtr _pointer = new IntPtr(Interlocked.Add(ref _nextPointer, 16));
+        private IntPtr _pointer = NextPointer();
 
         /// <summary>The native object's address: a distinct value per object.</summary>
         public IntPtr Pointer => _pointer;
 
         /// <summary>Copies made by the engine stand-in get an address of their own.</summary>
-        protected void NewPointer() { _pointer = new IntPtr(Interlocked.Add(ref _nextPointer, 16)); }
+        protected void NewPointer() { _pointer = NextPointer(); }
+
+        private static IntPtr NextPointer() { return new IntPtr(Interlocked.Add(ref _nextPointer, 16)); }
     }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppReferenceArray<T> : Il2CppObjectBase, IEnumerable<T>
+    public class Il2CppReferenceArray<T> : Il2CppObjectBase
     {
         private readonly T[] _items;
 
         public Il2CppReferenceArray(long length) { _items = new T[length]; }
-        public Il2CppReferenceArray(T[] arr) { _items = (T[])arr.Clone(); }
 
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public int Length => _items.Length;
-
-        public IEnumerator<T> GetEnumerator() { return ((IEnumerable<T>)_items).GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return _items.GetEnumerator(); }
     }
 }
 
@@ -62,20 +58,9 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set { _items[index] = value; _version++; }
-        }
+        public T this[int index] => _items[index];
 
         public void Add(T item) { _items.Add(item); _version++; }
         public void Clear() { _items.Clear(); _version++; }
-
-        public bool Remove(T item)
-        {
-            bool removed = _items.Remove(item);
-            if (removed) _version++;
-            return removed;
-        }
     }
 }

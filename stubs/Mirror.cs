@@ -22,15 +22,7 @@ namespace Mirror
         /// <summary>The server to connect to (the game puts a join code here).</summary>
         public string networkAddress = "localhost";
 
-        private void Awake()
-        {
-            singleton = this;
-        }
-
-        private void OnDestroy()
-        {
-            if (singleton == this) singleton = null;
-        }
+        private void Awake() { singleton = this; }
 
         /// <summary>Starts the client. The stand-in server always asks for a password, so the
         /// game's password page opens.</summary>

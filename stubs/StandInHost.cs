@@ -15,35 +15,22 @@ namespace UnityEngine
         internal static readonly List<GameObject> Roots = new List<GameObject>();
         private static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
 
-        /// <summary>Exceptions that escaped a Unity message; Unity logs them and goes on.</summary>
-        public static readonly List<string> Errors = new List<string>();
-
+        /// <summary>An exception that escaped a Unity message: Unity logs it and goes on.</summary>
         internal static void ReportException(Component c, string message, Exception e)
         {
-            string line = $"[Stand-in] {c.GetType().Name}.{message} threw: {e}";
-            Errors.Add(line);
-            Console.Error.WriteLine(line);
+            Console.Error.WriteLine($"[Stand-in] {c.GetType().Name}.{message} threw: {e}");
         }
 
         /// <summary>One frame: time moves on by <paramref name="seconds"/>, keys pressed before it read as down, every
-        /// active behaviour gets Start (once) and Update, in hierarchy order.</summary>
+        /// active behaviour gets Update, in hierarchy order.</summary>
         public static void Frame(float seconds = 1f / 60f)
         {
-            Time.deltaTime = seconds;
             Time.time += seconds;
             Time.realtimeSinceStartup += seconds;
-            Time.frameCount++;
             Input.Down.Clear();
             Input.Down.UnionWith(Pressed);
             Pressed.Clear();
-            var behaviours = Roots.ToList().SelectMany(r => r.SelfAndDescendants())
-                .SelectMany(g => g.Components.OfType<MonoBehaviour>()).ToList();
-            foreach (var b in behaviours)
-            {
-                if (!b.isActiveAndEnabled) continue;
-                if (!b.Started) { b.Started = true; Messages.Send(b, "Start"); }
-            }
-            foreach (var b in behaviours)
+            foreach (var b in All.SelectMany(go => go.Components.OfType<MonoBehaviour>()).ToList())
                 if (b.isActiveAndEnabled) Messages.Send(b, "Update");
             Input.Down.Clear();
         }
@@ -68,34 +55,27 @@ namespace UnityEngine
             foreach (var go in Roots.ToList()) Object.Destroy(go);
         }
 
+        /// <summary>Every object, in hierarchy order.</summary>
+        private static IEnumerable<GameObject> All => Roots.ToList().SelectMany(r => r.SelfAndDescendants());
+
         public static GameObject Find(string name, bool includeInactive)
         {
-            foreach (var root in Roots.ToList())
-                foreach (var go in root.SelfAndDescendants())
-                    if (go.name == name && (includeInactive || go.activeInHierarchy)) return go;
-            return null;
+            return All.FirstOrDefault(go => go.name == name && (includeInactive || go.activeInHierarchy));
         }
 
         /// <summary>Clicks the first active object of that name that takes clicks.</summary>
         public static bool Click(string name)
         {
-            foreach (var root in Roots.ToList())
-                foreach (var go in root.SelfAndDescendants())
-                {
-                    if (go.name != name || !go.activeInHierarchy) continue;
-                    var handler = go.Components.OfType<IPointerClickHandler>().FirstOrDefault();
-                    if (handler == null) continue;
-                    handler.OnPointerClick(new PointerEventData());
-                    return true;
-                }
-            return false;
+            var handler = All.Where(go => go.name == name && go.activeInHierarchy)
+                .SelectMany(go => go.Components.OfType<IPointerClickHandler>()).FirstOrDefault();
+            handler?.OnPointerClick(new PointerEventData());
+            return handler != null;
         }
 
         /// <summary>Types into the first active input field of that name (or under it).</summary>
         public static bool Type(string name, string text)
         {
-            var go = Find(name, false);
-            var field = go == null ? null : go.GetComponentInChildren<TMP_InputField>();
+            var field = Find(name, false)?.GetComponentInChildren<TMP_InputField>();
             if (field == null) return false;
             field.text = text;
             return true;
@@ -105,16 +85,10 @@ namespace UnityEngine
         /// A character that neither the text's font nor its fallbacks can draw shows as □.</summary>
         public static List<string> ScreenLines()
         {
-            var lines = new List<string>();
-            foreach (var root in Roots.ToList())
-                foreach (var go in root.SelfAndDescendants())
-                {
-                    if (!go.activeInHierarchy) continue;
-                    foreach (var t in go.Components.OfType<TMP_Text>())
-                        if (t.enabled && !string.IsNullOrEmpty(t.text))
-                            lines.Add(Path(go) + ": " + Draw(t.text, t.font));
-                }
-            return lines;
+            return All.Where(go => go.activeInHierarchy)
+                .SelectMany(go => go.Components.OfType<TMP_Text>())
+                .Where(t => t.enabled && !string.IsNullOrEmpty(t.text))
+                .Select(t => Path(t.gameObject) + ": " + Draw(t.text, t.font)).ToList();
         }
 
         private static string Path(GameObject go)
@@ -134,7 +108,7 @@ namespace UnityEngine
                 string s = char.ConvertFromUtf32(cp);
                 i += s.Length;
                 bool drawable = char.IsWhiteSpace(s, 0) || char.IsControl(s, 0)
-                    || (font != null && font.CanDraw((uint)cp, new HashSet<TMP_FontAsset>()));
+                    || (font != null && font.Has((uint)cp, true, new HashSet<TMP_FontAsset>()));
                 sb.Append(drawable ? s : "□");
             }
             return sb.ToString();

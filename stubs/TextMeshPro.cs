@@ -1,7 +1,6 @@
 // Stand-in for TextMeshPro (TMPro): texts, the input field, and font assets with their
 // characters, fallbacks and dynamic assets that add characters from a source font. Nothing is
 // rendered; StandInHost.ScreenLines asks a text's font which characters it can draw.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -12,21 +11,11 @@ namespace TMPro
 {
     public enum AtlasPopulationMode { Static, Dynamic }
 
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum TextAlignmentOptions { TopLeft, Left, Center, MidlineLeft, MidlineRight }
 
-    public enum TextAlignmentOptions
-    {
-        TopLeft, Top, TopRight, TopJustified,
-        Left, Center, Right, Justified,
-        BottomLeft, Bottom, BottomRight, BottomJustified,
-        MidlineLeft, Midline, MidlineRight,
-        CaplineLeft, Capline, CaplineRight,
-        BaselineLeft, Baseline, BaselineRight
-    }
+    public enum TextOverflowModes { Overflow, Ellipsis }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-
-    public class TMP_FontAsset : ScriptableObject
+    public class TMP_FontAsset : Object
     {
         private readonly HashSet<uint> _characters = new HashSet<uint>();
 
@@ -47,40 +36,29 @@ namespace TMPro
         public static TMP_FontAsset CreateFontAsset(Font font)
         {
             if (font == null) return null;
-            return new TMP_FontAsset
-            {
-                name = font.name + " SDF",
-                sourceFontFile = font,
-                atlasPopulationMode = AtlasPopulationMode.Dynamic
-            };
+            return new TMP_FontAsset { name = font.name + " SDF", sourceFontFile = font, atlasPopulationMode = AtlasPopulationMode.Dynamic };
         }
 
         public bool HasCharacter(int character) => _characters.Contains((uint)character);
 
-        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
+        public bool HasCharacter(char character, bool searchFallbacks, bool tryAddCharacter)
         {
-            if (_characters.Contains(character)) return true;
-            if (tryAddCharacter && TryAdd(character)) return true;
-            if (searchFallbacks)
-                foreach (var f in fallbackFontAssetTable)
-                    if (f != null && f.HasCharacter(character, true, tryAddCharacter)) return true;
-            return false;
+            return Has(character, tryAddCharacter, searchFallbacks ? new HashSet<TMP_FontAsset>() : null);
         }
 
         public bool TryAddCharacters(uint[] unicodes, out uint[] missingUnicodes)
         {
-            var missing = new List<uint>();
-            foreach (var u in unicodes)
-                if (!_characters.Contains(u) && !TryAdd(u)) missing.Add(u);
-            missingUnicodes = missing.ToArray();
-            return missing.Count == 0;
+            missingUnicodes = unicodes.Where(u => !_characters.Contains(u) && !TryAdd(u)).ToArray();
+            return missingUnicodes.Length == 0;
         }
 
-        public bool TryAddCharacters(string characters, out string missingCharacters)
+        /// <summary>This asset has the character (a dynamic one adding it when asked), else a fallback
+        /// not yet looked at does.</summary>
+        internal bool Has(uint unicode, bool tryAdd, HashSet<TMP_FontAsset> fallbacksSeen)
         {
-            bool ok = TryAddCharacters(characters.Select(c => (uint)c).ToArray(), out var missing);
-            missingCharacters = new string(missing.Select(u => (char)u).ToArray());
-            return ok;
+            if (_characters.Contains(unicode) || tryAdd && TryAdd(unicode)) return true;
+            if (fallbacksSeen == null || !fallbacksSeen.Add(this)) return false;
+            return fallbackFontAssetTable.Any(f => f != null && f.Has(unicode, tryAdd, fallbacksSeen));
         }
 
         private bool TryAdd(uint unicode)
@@ -90,33 +68,20 @@ namespace TMPro
             _characters.Add(unicode);
             return true;
         }
-
-        /// <summary>What rendering would do: this asset, a dynamic asset adding the glyph, then the fallbacks.</summary>
-        internal bool CanDraw(uint unicode, HashSet<TMP_FontAsset> seen)
-        {
-            if (!seen.Add(this)) return false;
-            if (_characters.Contains(unicode) || TryAdd(unicode)) return true;
-            foreach (var f in fallbackFontAssetTable)
-                if (f != null && f.CanDraw(unicode, seen)) return true;
-            return false;
-        }
     }
 
-    public class TMP_Text : MaskableGraphic
+    public class TMP_Text : Graphic
     {
         private string m_text = "";
 
         public TMP_FontAsset font;
         public float fontSize = 36f;
-        public FontStyles fontStyle = FontStyles.Normal;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping = true;
         public TextOverflowModes overflowMode = TextOverflowModes.Overflow;
         public Vector4 margin;
 
         public string text { get => m_text; set => m_text = value ?? ""; }
-
-        public void SetText(string sourceText) { text = sourceText; }
     }
 
     public class TextMeshProUGUI : TMP_Text
@@ -130,27 +95,24 @@ namespace TMPro
         }
 
         private string m_Text = "";
-        private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
         public TMP_Text textComponent;
         public Graphic placeholder;
-        public int characterLimit;
         public int caretPosition;
         public int stringPosition;
 
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
 
         public string text { get => m_Text; set => SetText(value, true); }
 
-        public void SetText(string value, bool sendCallback = true)
+        public void SetText(string value, bool sendCallback)
         {
             value = value ?? "";
-            if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
             if (value == m_Text) return;
             m_Text = value;
             if (textComponent != null) textComponent.text = value;
             if (placeholder != null) placeholder.enabled = value.Length == 0;
-            if (sendCallback) m_OnValueChanged.Invoke(value);
+            if (sendCallback) onValueChanged.Invoke(value);
         }
     }
 }

@@ -10,14 +10,10 @@ namespace UnityEngine.UI
         public Color color = Color.white;
         public bool raycastTarget = true;
 
-        public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
+        public RectTransform rectTransform => (RectTransform)transform;
     }
 
-    public class MaskableGraphic : Graphic
-    {
-    }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
     }
 
@@ -33,30 +29,26 @@ namespace UnityEngine.UI
         {
         }
 
-        private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
         public void OnPointerClick(PointerEventData eventData)
         {
-            if (!isActiveAndEnabled || !interactable) return;
-            m_OnClick.Invoke();
+            if (isActiveAndEnabled && interactable) onClick.Invoke();
         }
     }
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { TopToBottom }
 
         public class ScrollEvent : UnityEvent<float>
         {
         }
 
         private float m_Value;
-        private ScrollEvent m_OnValueChanged = new ScrollEvent();
 
         public float size = 0.2f;
-        public Direction direction = Direction.LeftToRight;
+        public Direction direction;
         public RectTransform handleRect;
 
         public float value
@@ -67,10 +59,10 @@ namespace UnityEngine.UI
                 float v = value < 0f ? 0f : value > 1f ? 1f : value;
                 if (v == m_Value) return;
                 m_Value = v;
-                m_OnValueChanged.Invoke(v);
+                onValueChanged.Invoke(v);
             }
         }
 
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public ScrollEvent onValueChanged { get; } = new ScrollEvent();
     }
 }

@@ -22,67 +22,40 @@ namespace UnityEngine
 
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
 
-        public static bool operator ==(Object a, Object b)
-        {
-            bool an = IsNull(a), bn = IsNull(b);
-            if (an || bn) return an && bn;
-            return ReferenceEquals(a, b);
-        }
-
+        public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
-        public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
-        public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => IsNull(this) ? "null" : name + " (" + GetType().Name + ")";
 
-        internal virtual void MarkDestroyed()
+        internal void MarkDestroyed()
         {
             _destroyed = true;
-            int i = Live.FindIndex(o => ReferenceEquals(o, this));
-            if (i >= 0) Live.RemoveAt(i);
+            Live.Remove(this);
         }
 
+        /// <summary>A copy of this object alone, with an address of its own.</summary>
         internal Object CloneShallow()
         {
             var copy = (Object)MemberwiseClone();
             copy.NewPointer();
-            copy._destroyed = false;
             Live.Add(copy);
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+        public static GameObject Instantiate(GameObject original, Transform parent) => Cloner.Clone(original, parent);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return (T)(Object)Cloner.Clone(go, parent);
-            if (original is Component c)
-            {
-                var map = new Dictionary<Object, Object>();
-                var copy = Cloner.Clone(c.gameObject, parent, map);
-                return (T)map[c];
-            }
-            var asset = original.CloneShallow();
-            asset.name = original.name + "(Clone)";
-            return (T)asset;
-        }
-
-        public static void Destroy(Object obj)
+        public static void Destroy(GameObject obj)
         {
             if (IsNull(obj)) return;
-            if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component c) c.gameObject.RemoveComponent(c);
-            else obj.MarkDestroyed();
+            obj.transform.Detach();
+            foreach (var go in obj.SelfAndDescendants().ToList())
+            {
+                foreach (var c in go.Components) c.MarkDestroyed();
+                go.MarkDestroyed();
+            }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
-        public static void DontDestroyOnLoad(Object target)
+        public static void DontDestroyOnLoad(GameObject target)
         {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (IsNull(go)) return;
-            Transform t = go.transform;
+            Transform t = target.transform;
             while (t.parent != null) t = t.parent;
             t.gameObject.Persistent = true;
         }
@@ -91,17 +64,7 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
-            foreach (var root in StandInHost.Roots.ToList())
-            {
-                foreach (var go in root.SelfAndDescendants())
-                {
-                    if (!includeInactive && !go.activeInHierarchy) continue;
-                    if (go is T g) return g;
-                    foreach (var c in go.Components)
-                        if (c is T t) return t;
-                }
-            }
-            return null;
+            return StandInHost.Roots.ToList().SelectMany(r => r.InChildren<T>(includeInactive)).FirstOrDefault();
         }
     }
 
@@ -109,100 +72,50 @@ namespace UnityEngine
     {
         internal readonly List<Component> Components = new List<Component>();
         internal bool Persistent;
+        private readonly Transform _transform;
         private bool _activeSelf = true;
-        private Transform _transform;
 
-        public GameObject() : this("New Game Object") { }
-
-        public GameObject(string name)
-        {
-            this.name = name;
-            _transform = new Transform();
-            _transform.Attach(this);
-            Components.Add(_transform);
-            StandInHost.Roots.Add(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
+        /// <summary>With RectTransform among the components, the transform is a RectTransform.</summary>
+        public GameObject(string name, params Type[] components)
+            : this(name, components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform())
         {
             foreach (var t in components) AddComponent(t);
+        }
+
+        internal GameObject(string name, Transform transform)
+        {
+            this.name = name;
+            _transform = transform;
+            transform.Attach(this);
+            Components.Add(transform);
+            StandInHost.Roots.Add(this);
         }
 
         public Transform transform => _transform;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !_destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value)
-        {
-            if (_activeSelf == value) return;
-            var before = Messages.Snapshot(this);
-            _activeSelf = value;
-            Messages.Apply(before);
-        }
+        public void SetActive(bool value) => Messages.Activating(this, () => _activeSelf = value);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(Transform)) return _transform;
-            if (type == typeof(RectTransform))
-            {
-                if (_transform is RectTransform existing) return existing;
-                var rt = new RectTransform();
-                rt.Attach(this);
-                _transform.MoveTo(rt);
-                Components[Components.IndexOf(_transform)] = rt;
-                _transform.MarkDestroyed();
-                _transform = rt;
-                return rt;
-            }
+            if (typeof(Transform).IsAssignableFrom(type)) return _transform;
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             Components.Add(c);
-            if (c is Behaviour b) Messages.Added(b);
+            if (c is Behaviour b) Messages.Enable(b);
             return c;
         }
 
-        internal void AddClonedComponent(Component c)
+        public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>() => InChildren<T>(false).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).FirstOrDefault();
+
+        internal IEnumerable<T> InChildren<T>(bool includeInactive)
         {
-            if (c is Transform t) { _transform.MoveTo(t); Components[0] = t; _transform.MarkDestroyed(); _transform = t; }
-            else Components.Add(c);
-            c.Attach(this);
-        }
-
-        public T GetComponent<T>() => (T)(object)Components.FirstOrDefault(c => c is T);
-        public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            foreach (var go in SelfAndDescendants())
-            {
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (var c in go.Components) if (c is T t) return t;
-            }
-            return default;
-        }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            var found = new List<T>();
-            foreach (var go in SelfAndDescendants())
-            {
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (var c in go.Components) if (c is T t) found.Add(t);
-            }
-            return found.ToArray();
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = _transform; t != null; t = t.parent)
-                foreach (var c in t.gameObject.Components) if (c is T found) return found;
-            return default;
+            return SelfAndDescendants().Where(go => includeInactive || go.activeInHierarchy).SelectMany(go => go.Components.OfType<T>());
         }
 
         internal IEnumerable<GameObject> SelfAndDescendants()
@@ -211,33 +124,6 @@ namespace UnityEngine
             foreach (var child in _transform.Children.ToList())
                 foreach (var go in child.gameObject.SelfAndDescendants())
                     yield return go;
-        }
-
-        internal void RemoveComponent(Component c)
-        {
-            if (c is Transform) return;
-            if (c is Behaviour b && b.isActiveAndEnabled) Messages.Send(b, "OnDisable");
-            if (c is MonoBehaviour) Messages.Send(c, "OnDestroy");
-            Components.Remove(c);
-            c.MarkDestroyed();
-        }
-
-        internal void DestroyTree()
-        {
-            var all = SelfAndDescendants().ToList();
-            foreach (var go in all)
-                foreach (var b in go.Components.OfType<Behaviour>().ToList())
-                    if (b.isActiveAndEnabled) Messages.Send(b, "OnDisable");
-            foreach (var go in all)
-                foreach (var m in go.Components.OfType<MonoBehaviour>().ToList())
-                    Messages.Send(m, "OnDestroy");
-            _transform.Detach();
-            StandInHost.Roots.Remove(this);
-            foreach (var go in all)
-            {
-                foreach (var c in go.Components) c.MarkDestroyed();
-                go.MarkDestroyed();
-            }
         }
     }
 
@@ -248,39 +134,33 @@ namespace UnityEngine
         internal void Attach(GameObject go) { _gameObject = go; }
 
         public GameObject gameObject => _gameObject;
-        public Transform transform => _gameObject?.transform;
-        public override string name { get => _gameObject?.name ?? ""; set { if (_gameObject != null) _gameObject.name = value; } }
+        public Transform transform => _gameObject.transform;
+        public override string name { get => _gameObject.name; set => _gameObject.name = value; }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.InChildren<T>(includeInactive).ToArray();
+
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                foreach (var c in t.gameObject.Components.OfType<T>()) return c;
+            return default;
+        }
     }
 
     public class Behaviour : Component
     {
         private bool _enabled = true;
+        internal bool Awoken;
 
         public bool enabled
         {
             get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                bool was = isActiveAndEnabled;
-                _enabled = value;
-                if (!was && isActiveAndEnabled) Messages.Enable(this);
-                else if (was && !isActiveAndEnabled) Messages.Send(this, "OnDisable");
-            }
+            set => Messages.Activating(gameObject, () => _enabled = value);
         }
 
-        public bool isActiveAndEnabled => _enabled && !_destroyed && gameObject != null && gameObject.activeInHierarchy;
-
-        internal bool Awoken;
-        internal bool Started;
+        public bool isActiveAndEnabled => _enabled && !_destroyed && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -292,27 +172,24 @@ namespace UnityEngine
         internal List<Transform> Children = new List<Transform>();
         private Transform _parent;
 
-        public Vector3 localScale = Vector3.one;
-        public Vector3 localPosition;
+        public Vector3 localScale = new Vector3(1f, 1f, 1f);
 
-        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform parent => _parent;
         public int childCount => Children.Count;
 
         public Transform GetChild(int index) => Children[index];
 
         public Transform Find(string n) => Children.FirstOrDefault(c => c.name == n);
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (IsNull(p)) p = null;
-            var before = Messages.Snapshot(gameObject);
-            Detach();
-            _parent = p;
-            if (p == null) StandInHost.Roots.Add(gameObject);
-            else p.Children.Add(this);
-            Messages.Apply(before);
+            Messages.Activating(gameObject, () =>
+            {
+                Detach();
+                _parent = IsNull(p) ? null : p;
+                if (_parent == null) StandInHost.Roots.Add(gameObject);
+                else _parent.Children.Add(this);
+            });
         }
 
         internal void Detach()
@@ -322,32 +199,25 @@ namespace UnityEngine
             _parent = null;
         }
 
-        /// <summary>Hands this transform's place in the hierarchy to a replacement.</summary>
-        internal void MoveTo(Transform replacement)
-        {
-            replacement._parent = _parent;
-            if (_parent != null) _parent.Children[_parent.Children.IndexOf(this)] = replacement;
-            replacement.Children.Clear();
-            replacement.Children.AddRange(Children);
-            foreach (var c in Children) c._parent = replacement;
-            Children.Clear();
-            _parent = null;
-        }
-
-        private List<Transform> Siblings => _parent != null ? _parent.Children : null;
-
-        public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? StandInHost.Roots.IndexOf(gameObject);
+        public int GetSiblingIndex() => _parent != null ? _parent.Children.IndexOf(this) : StandInHost.Roots.IndexOf(gameObject);
 
         public void SetSiblingIndex(int index)
         {
-            var s = Siblings;
-            if (s == null) return;
-            s.Remove(this);
-            s.Insert(Math.Max(0, Math.Min(index, s.Count)), this);
+            if (_parent == null) return;
+            _parent.Children.Remove(this);
+            _parent.Children.Insert(Math.Max(0, Math.Min(index, _parent.Children.Count)), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        /// <summary>A copy for Instantiate: no parent, no children yet.</summary>
+        internal Transform CloneAlone()
+        {
+            var copy = (Transform)CloneShallow();
+            copy._parent = null;
+            copy.Children = new List<Transform>();
+            return copy;
+        }
     }
 
     public sealed class RectTransform : Transform
@@ -385,12 +255,10 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 parentSize;
-                if (parent is RectTransform prt) { var r = prt.rect; parentSize = new Vector2(r.width, r.height); }
-                else if (gameObject.GetComponent<Canvas>() != null) return new Rect(0f, 0f, 1920f, 1080f);
-                else parentSize = Vector2.zero;
-                float w = parentSize.x * (anchorMax.x - anchorMin.x) + sizeDelta.x;
-                float h = parentSize.y * (anchorMax.y - anchorMin.y) + sizeDelta.y;
+                if (!(parent is RectTransform) && gameObject.GetComponent<Canvas>() != null) return new Rect(0f, 0f, 1920f, 1080f);
+                Rect r = parent is RectTransform prt ? prt.rect : default;
+                float w = r.width * (anchorMax.x - anchorMin.x) + sizeDelta.x;
+                float h = r.height * (anchorMax.y - anchorMin.y) + sizeDelta.y;
                 return new Rect(-w * pivot.x, -h * pivot.y, w, h);
             }
         }
@@ -401,113 +269,79 @@ namespace UnityEngine
         public int sortingOrder;
     }
 
-    public class ScriptableObject : Object
-    {
-    }
-
-    /// <summary>Calls the Unity messages (Awake, OnEnable, Start, Update, OnDisable, OnDestroy) by name.</summary>
+    /// <summary>Calls the Unity messages Awake, OnEnable (and, from StandInHost, Update) by name.</summary>
     internal static class Messages
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Cache = new Dictionary<(Type, string), MethodInfo>();
 
-        internal static MethodInfo Find(Type type, string message)
-        {
-            if (Cache.TryGetValue((type, message), out var m)) return m;
-            for (Type t = type; t != null && t != typeof(MonoBehaviour) && m == null; t = t.BaseType)
-                m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Type.EmptyTypes, null);
-            Cache[(type, message)] = m;
-            return m;
-        }
-
         internal static void Send(Component c, string message)
         {
             if (!(c is MonoBehaviour)) return;
-            var m = Find(c.GetType(), message);
+            if (!Cache.TryGetValue((c.GetType(), message), out MethodInfo m))
+            {
+                for (Type t = c.GetType(); t != typeof(MonoBehaviour) && m == null; t = t.BaseType)
+                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                Cache[(c.GetType(), message)] = m;
+            }
             if (m == null) return;
             try { m.Invoke(c, null); }
-            catch (TargetInvocationException e) { StandInHost.ReportException(c, message, e.InnerException ?? e); }
+            catch (TargetInvocationException e) { StandInHost.ReportException(c, message, e.InnerException); }
         }
 
-        internal static void Added(Behaviour b)
-        {
-            if (!b.gameObject.activeInHierarchy) return;
-            b.Awoken = true;
-            Send(b, "Awake");
-            if (b.isActiveAndEnabled) Send(b, "OnEnable");
-        }
-
+        /// <summary>A behaviour that is active and enabled gets Awake (the first time) and OnEnable.</summary>
         internal static void Enable(Behaviour b)
         {
+            if (!b.isActiveAndEnabled) return;
             if (!b.Awoken) { b.Awoken = true; Send(b, "Awake"); }
             if (b.isActiveAndEnabled) Send(b, "OnEnable");
         }
 
-        internal static List<(Behaviour, bool)> Snapshot(GameObject root)
+        /// <summary>Makes a change, then enables the behaviours under root that it made active.</summary>
+        internal static void Activating(GameObject root, Action change)
         {
-            var list = new List<(Behaviour, bool)>();
-            foreach (var go in root.SelfAndDescendants())
-                foreach (var b in go.Components.OfType<Behaviour>())
-                    list.Add((b, b.isActiveAndEnabled));
-            return list;
-        }
-
-        internal static void Apply(List<(Behaviour, bool)> before)
-        {
-            foreach (var (b, was) in before)
-            {
-                if (b._destroyed) continue;
-                bool now = b.isActiveAndEnabled;
-                if (!was && now) Enable(b);
-                else if (was && !now) Send(b, "OnDisable");
-            }
+            var inactive = root.InChildren<Behaviour>(true).Where(b => !b.isActiveAndEnabled).ToList();
+            change();
+            foreach (var b in inactive) Enable(b);
         }
     }
 
-    /// <summary>Instantiate: copies a hierarchy, points references inside it at the copies and deep-copies UnityEvents.</summary>
+    /// <summary>Instantiate: copies a hierarchy, points references inside it at the copies and copies UnityEvents' persistent calls.</summary>
     internal static class Cloner
     {
-        internal static GameObject Clone(GameObject original, Transform parent) => Clone(original, parent, new Dictionary<Object, Object>());
-
-        internal static GameObject Clone(GameObject original, Transform parent, Dictionary<Object, Object> map)
+        internal static GameObject Clone(GameObject original, Transform parent)
         {
+            var map = new Dictionary<Object, Object>();
             var copy = Copy(original, map);
             copy.name = original.name + "(Clone)";
             if (parent != null) copy.transform.SetParent(parent, false);
-            foreach (var kv in map) Remap(kv.Value, map);
-            var woke = new List<Behaviour>();
-            foreach (var go in copy.SelfAndDescendants())
-                foreach (var b in go.Components.OfType<Behaviour>())
-                    if (go.activeInHierarchy) woke.Add(b);
-            foreach (var b in woke) Messages.Added(b);
+            foreach (var c in map.Values.OfType<Component>()) Remap(c, map);
+            foreach (var b in copy.InChildren<Behaviour>(false).ToList()) Messages.Enable(b);
             return copy;
         }
 
         private static GameObject Copy(GameObject original, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(original.name);
+            var go = new GameObject(original.name, original.transform.CloneAlone());
             go.SetActive(original.activeSelf);
             map[original] = go;
-            foreach (var c in original.Components)
+            map[original.transform] = go.transform;
+            foreach (var c in original.Components.Skip(1))
             {
                 var cc = (Component)c.CloneShallow();
-                if (cc is Transform t) t.Children = new List<Transform>();
-                if (cc is Behaviour b) { b.Awoken = false; b.Started = false; }
-                go.AddClonedComponent(cc);
+                if (cc is Behaviour b) b.Awoken = false;
+                cc.Attach(go);
+                go.Components.Add(cc);
                 map[c] = cc;
             }
             foreach (var child in original.transform.Children.ToList())
-            {
-                var cg = Copy(child.gameObject, map);
-                cg.transform.SetParent(go.transform, false);
-            }
+                Copy(child.gameObject, map).transform.SetParent(go.transform, false);
             return go;
         }
 
-        private static void Remap(Object target, Dictionary<Object, Object> map)
+        private static void Remap(Component target, Dictionary<Object, Object> map)
         {
-            if (target is GameObject || target is Transform) return;
-            for (Type t = target.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+            if (target is Transform) return;
+            for (Type t = target.GetType(); t != typeof(Component); t = t.BaseType)
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -528,27 +362,19 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 one => new Vector3(1f, 1f, 1f);
     }
 
     public struct Vector4
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
     }
 
     public struct Color
@@ -557,7 +383,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
     }
 
@@ -570,20 +395,10 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledTime => time;
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127, UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
-    }
+    public enum KeyCode { Escape = 27, F5 = 286 }
 
     public static class Input
     {
@@ -593,7 +408,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().Where(o => !o._destroyed).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
     }
 
     /// <summary>A font file. The fonts "installed" on the stand-in OS, and what each covers, are listed here.</summary>
@@ -603,7 +418,7 @@ namespace UnityEngine
         private static readonly (uint, uint)[] CjkPunct = { (0x3000, 0x303F), (0xFF00, 0xFFEF), (0x2010, 0x2027) };
         private static readonly (uint, uint)[] Han = { (0x3400, 0x4DBF), (0x4E00, 0x9FFF), (0xF900, 0xFAFF) };
 
-        internal static readonly Dictionary<string, (uint, uint)[]> OsFonts = new Dictionary<string, (uint, uint)[]>
+        private static readonly Dictionary<string, (uint, uint)[]> OsFonts = new Dictionary<string, (uint, uint)[]>
         {
             { "Arial", Ascii.Concat(new (uint, uint)[] { (0xA0, 0x24F), (0x370, 0x3FF), (0x400, 0x4FF), (0x2010, 0x206F) }).ToArray() },
             { "Microsoft YaHei", Ascii.Concat(CjkPunct).Concat(Han).ToArray() },
@@ -611,31 +426,22 @@ namespace UnityEngine
             { "Malgun Gothic", Ascii.Concat(CjkPunct).Concat(new (uint, uint)[] { (0xAC00, 0xD7A3), (0x1100, 0x11FF), (0x3130, 0x318F) }).ToArray() },
         };
 
-        private (uint, uint)[] _coverage = new (uint, uint)[0];
+        private readonly (uint, uint)[] _coverage;
 
-        public Font() { }
-        public Font(string name) { this.name = name; if (OsFonts.TryGetValue(name, out var c)) _coverage = c; }
+        private Font(string name)
+        {
+            this.name = name;
+            _coverage = OsFonts.TryGetValue(name, out var c) ? c : new (uint, uint)[0];
+        }
 
-        public bool dynamic => _coverage.Length > 0;
 
         public static string[] GetOSInstalledFontNames() => OsFonts.Keys.ToArray();
 
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => CreateDynamicFontFromOSFont(new[] { fontname }, size);
-
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
-        {
-            foreach (var n in fontnames)
-                if (n != null && OsFonts.ContainsKey(n)) return new Font(n);
-            return new Font(fontnames.Length > 0 ? fontnames[0] : "");
-        }
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
 
         public bool HasCharacter(char c) => Covers(c);
 
-        internal bool Covers(uint cp)
-        {
-            foreach (var (lo, hi) in _coverage) if (cp >= lo && cp <= hi) return true;
-            return false;
-        }
+        internal bool Covers(uint cp) => _coverage.Any(r => cp >= r.Item1 && cp <= r.Item2);
     }
 }
 
@@ -656,28 +462,29 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
+    /// <summary>Persistent calls (what a scene sets: a method of an object, kept when copied) and runtime listeners.</summary>
     public abstract class UnityEventBase
     {
         private List<(Object target, string method)> _persistent = new List<(Object, string)>();
+        private readonly List<Action<object[]>> _listeners = new List<Action<object[]>>();
 
         public int GetPersistentEventCount() => _persistent.Count;
         public string GetPersistentMethodName(int index) => _persistent[index].method;
         public Object GetPersistentTarget(int index) => _persistent[index].target;
 
-        /// <summary>What a scene sets in the editor: a call to a method of an object, kept when copied.</summary>
         public void AddPersistentCall(Object target, string methodName) => _persistent.Add((target, methodName));
 
-        public abstract void RemoveAllListeners();
+        protected void AddCall(Action<object[]> call) => _listeners.Add(call);
 
-        protected void InvokePersistent(object[] args)
+        protected void InvokeAll(params object[] args)
         {
             foreach (var (target, method) in _persistent.ToList())
             {
                 if (target == null) continue;
                 var m = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m == null) continue;
-                m.Invoke(target, m.GetParameters().Length == 0 ? null : args);
+                m?.Invoke(target, m.GetParameters().Length == 0 ? null : args);
             }
+            foreach (var l in _listeners.ToList()) l(args);
         }
 
         internal UnityEventBase CopyPersistent(Dictionary<Object, Object> map)
@@ -690,31 +497,13 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
-        private readonly List<UnityAction> _listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) { if (call != null) _listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { _listeners.Remove(call); }
-        public override void RemoveAllListeners() { _listeners.Clear(); }
-
-        public void Invoke()
-        {
-            InvokePersistent(new object[0]);
-            foreach (var l in _listeners.ToList()) l();
-        }
+        public void AddListener(UnityAction call) { if (call != null) AddCall(args => call()); }
+        public void Invoke() => InvokeAll();
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
-        private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
-
-        public void AddListener(UnityAction<T0> call) { if (call != null) _listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { _listeners.Remove(call); }
-        public override void RemoveAllListeners() { _listeners.Clear(); }
-
-        public void Invoke(T0 arg0)
-        {
-            InvokePersistent(new object[] { arg0 });
-            foreach (var l in _listeners.ToList()) l(arg0);
-        }
+        public void AddListener(UnityAction<T0> call) { if (call != null) AddCall(args => call((T0)args[0])); }
+        public void Invoke(T0 arg0) => InvokeAll(arg0);
     }
 }

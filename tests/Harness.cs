@@ -123,8 +123,7 @@ namespace BigWalkPublicLobbies.Tests
         public Dictionary<string, string> Lobby(string code)
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(_dir, "lobbies", code + ".json")));
-            var d = doc.RootElement.GetProperty("Attributes").EnumerateArray()
-                .ToDictionary(a => a.GetProperty("Key").GetString(), a => a.GetProperty("String").GetString());
+            var d = doc.RootElement.GetProperty("Attributes").EnumerateObject().ToDictionary(a => a.Name, a => a.Value.GetString());
             d["permission"] = doc.RootElement.GetProperty("PermissionLevel").GetString();
             return d;
         }
