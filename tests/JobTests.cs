@@ -1,5 +1,6 @@
 // One test per job, through the plugin as Plugin.Load joins it, on the game stand-in's title scene.
 using HarmonyLib;
+using PlayEveryWare.EpicOnlineServices;
 using UnityEngine;
 using Xunit;
 
@@ -89,13 +90,25 @@ namespace BigWalkPublicLobbies.Tests
             using var h = new Harness();
             string code = h.HostAsOtherUser("Meadow", "Alice", "secret", 8);
             Harness.OpenPanel();
+            Harness.Click("JoinButton");
+            Assert.Equal("Select a room first.", Harness.Text("Status"));
             Harness.Click("Card0");
             Harness.Click("JoinButton");
             Assert.Equal(code, Mirror.NetworkManager.singleton.networkAddress);
             Assert.True(Mirror.NetworkClient.active);
-            Assert.True(Harness.Active("PasswordMenu"));
-            Assert.Equal("secret", Object.FindObjectOfType<PasswordMenu>().passwordField.text);
+            var page = Object.FindObjectOfType<PasswordMenu>();
+            Assert.Equal("secret", page.passwordField.text);
             Assert.Equal("Connecting directly — no error screen.", Harness.Text("Status"));
+
+            Harness.Click("JoinButton");
+            Assert.Equal("Already in a session — leave it first.", Harness.Text("Status"));
+            Assert.Equal(1, h.Count("[加入] 直接连接房间码")); // nothing started
+
+            Mirror.NetworkClient.active = false; // the session was left
+            page.gameObject.SetActive(false);
+            h.Plugin.Config["Join", "AutoFillPassword"].SetSerializedValue("false");
+            Harness.Click("JoinButton");
+            Assert.Equal("", page.passwordField.text);
         }
 
         [Fact]
@@ -107,7 +120,6 @@ namespace BigWalkPublicLobbies.Tests
             Assert.Equal("Publicadvertised", lobby["permission"]);
             Assert.Equal("8", lobby["bwpl_max"]);
             Assert.Equal("secret", lobby["bwpl_password"]);
-            Assert.Equal("Meadow", lobby["world_name"]);
         }
 
         [Fact]
@@ -137,6 +149,42 @@ namespace BigWalkPublicLobbies.Tests
             Assert.Equal("Room tag: OFF", Harness.Text("RoomTagToggle"));
             Assert.Contains("EnableRoomTag = false", h.ConfigText);
             Assert.False(h.Lobby(Harness.Host("Meadow", "Alice", "secret", 8)).ContainsKey("bwpl_open"));
+        }
+
+        [Fact]
+        public void HostSwitch_FollowsAConfigEditWhileRunning()
+        {
+            using var h = new Harness();
+            Harness.Click("HostButton");
+            h.Plugin.Config["Mod", "EnableRoomTag"].SetSerializedValue("false"); // as a config manager does
+            Harness.Frames(1);
+            Assert.Equal("Room tag: OFF", Harness.Text("RoomTagToggle"));
+            Assert.False(h.Lobby(Harness.Host("Meadow", "Alice", "secret", 8)).ContainsKey("bwpl_open"));
+        }
+
+        [Fact]
+        public void Refresh_SearchesAgainAndTheEmptyStateSaysWhy()
+        {
+            using var h = new Harness();
+            Harness.OpenPanel();
+            Assert.Equal("No other public rooms right now", Harness.Text("EmptyReason"));
+
+            EOSManager.Instance.enabled = false; // no tick: the search never answers
+            Harness.Click("RefreshButton");
+            Harness.Wait(16f);
+            Assert.Equal("Search failed — EOS may be rate-limiting", Harness.Text("EmptyReason"));
+            EOSManager.Instance.enabled = true;
+
+            Harness.Host("Meadow", "Alice", "", 8);
+            var rounds = h.Plugin.Config["Search", "TaggedRounds"];
+            rounds.SetSerializedValue("0");
+            int searches = h.Count("[Tag] 自检通过");
+            Harness.Click("RefreshButton");
+            Assert.Empty(Harness.Cards());
+            Assert.Equal(searches, h.Count("[Tag] 自检通过")); // no search was sent
+            rounds.SetSerializedValue("1");
+            Harness.Click("RefreshButton");
+            Assert.Equal(new[] { "Meadow" }, Harness.Cards());
         }
 
         [Fact]

@@ -191,12 +191,15 @@ namespace BigWalkPublicLobbies.Tests
         public void PasswordsOver64Bytes_AreNeverPublished()
         {
             using var h = new Harness();
-            string max = new string('a', 64), over = new string('漫', 22); // 22 characters, 66 bytes
+            string max = "漫" + new string('a', 61), over = "漫" + new string('a', 62); // 64 and 65 bytes
             string code = Harness.Host("Meadow", "Alice", max, 8);
             Assert.Equal(max, h.Lobby(code)["bwpl_password"]);
             RoomPasswordSync.SchedulePublish(over);
             Harness.Wait(1f);
             Assert.False(h.Lobby(code).ContainsKey("bwpl_password")); // removed, not truncated
+            RoomPasswordSync.SchedulePublish(max);
+            Harness.Wait(1f);
+            Assert.Equal(max, h.Lobby(code)["bwpl_password"]);
 
             var lobby = h.Lobby(Harness.Host("Meadow", "Alice", over, 8));
             Assert.False(lobby.ContainsKey("bwpl_password"));
