@@ -147,7 +147,6 @@ namespace BigWalkPublicLobbies
             _consumeCursor = 0;
             _searchStarted = false;
             _searchDone = false;
-            _lastRoundAbandoned = false;
             // Results written into the carrier buffer after a round was closed are released here
             // too, and the version snapshot is taken again after the buffer is emptied.
             DrainOrphans(reason);
