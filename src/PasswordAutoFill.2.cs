@@ -5,7 +5,7 @@ using Mirror;
 using TMPro;
 using UnityEngine;
 
-namespace BigWalkPublicLobbies;
+namespace BigWalkPublicLobbies.Legacy;
 
 // v1.6：从列表加入带公开密码的房间时，自动预填原版密码页。只"填入"输入框，不点提交 ——
 // 点击确认依旧走原版流程认证，不改动原版逻辑。

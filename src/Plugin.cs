@@ -340,7 +340,7 @@ namespace BigWalkPublicLobbies
                     if (b.onClick.GetPersistentMethodName(0) == "GoToJoinMenu")
                     {
                         UnityEngine.Object t = b.onClick.GetPersistentTarget(0);
-                        if (t != null && t is TitleMenu)
+                        if (t != null && t.TryCast<TitleMenu>() != null)
                             return b.gameObject;
                     }
                 }

@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace BigWalkPublicLobbies;
+namespace BigWalkPublicLobbies.Legacy;
 
 /// <summary>
 /// 在 MainMenu 的 TitleMenu 里注入 "公开房间" 按钮（克隆官方"加入游戏"按钮），
@@ -58,7 +58,7 @@ public class PublicLobbyMod : MonoBehaviour
             {
                 UiStyle.RefreshFontMapping();
                 UiStyle.EnsureFallbackFonts();
-                ModState.Panel?.RefreshAllTexts(force: true);
+                ModState.Panel?.RefreshAllTexts(forceDesc: true);
                 RefreshMainButtonText();
                 RefreshHostSwitchText(); // 切语言刷新模组房标签开关文字
             }
@@ -164,7 +164,7 @@ public class PublicLobbyMod : MonoBehaviour
                 if (b.onClick.GetPersistentMethodName(0) == "GoToJoinMenu")
                 {
                     var tgt = b.onClick.GetPersistentTarget(0);
-                    if (tgt != null && tgt is TitleMenu)
+                    if (tgt != null && tgt.TryCast<TitleMenu>() != null)
                         return b.gameObject;
                 }
             }

@@ -2,7 +2,7 @@ using System;
 using HarmonyLib;
 using UnityEngine;
 
-namespace BigWalkPublicLobbies;
+namespace BigWalkPublicLobbies.Legacy;
 
 /// <summary>
 /// 游戏内改密同步：

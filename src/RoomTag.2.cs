@@ -1,4 +1,4 @@
-namespace BigWalkPublicLobbies;
+namespace BigWalkPublicLobbies.Legacy;
 
 /// <summary>
 /// Built-in match attribute used for public lobby framework advertising.</summary>

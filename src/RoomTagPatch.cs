@@ -5,7 +5,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-namespace BigWalkPublicLobbies;
+namespace BigWalkPublicLobbies.Legacy;
 
 internal static class RoomTagPatch
 {

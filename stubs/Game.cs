@@ -246,8 +246,9 @@ public class PasswordMenu : MonoBehaviour
 {
     public TMP_InputField passwordField;
 
+    // Public, as interop assemblies show every game method.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnEnable()
+    public void OnEnable()
     {
         passwordField.text = "";
     }

@@ -17,6 +17,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
         /// <summary>Copies made by the engine stand-in get an address of their own.</summary>
         protected void NewPointer() { _pointer = NextPointer(); }
 
+        /// <summary>The object as T when its native class is T or derives from it, else null.</summary>
+        public T TryCast<T>() where T : Il2CppObjectBase { return this as T; }
+
         private static IntPtr NextPointer() { return new IntPtr(Interlocked.Add(ref _nextPointer, 16)); }
     }
 }
