@@ -1,4 +1,4 @@
-namespace BigWalkPublicLobbies;
+namespace BigWalkPublicLobbies.Legacy;
 
 public class RoomInfo
 {

@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-namespace BigWalkPublicLobbies
+namespace BigWalkPublicLobbies.Legacy
 {
     [BepInPlugin("BigWalkPublicLobbies", "BigWalkPublicLobbies", "1.6.0")]
     [BepInDependency("gty.helo_sus.me.preet.sus_ext", BepInDependency.DependencyFlags.HardDependency)]
