@@ -340,7 +340,7 @@ namespace BigWalkPublicLobbies
                     JoinCode = code,
                     WorldName = info.worldName,
                     HostName = info.WorldOwnerUserName,
-                    Tag = "1"
+                    Tag = RoomTag.AttributeValue
                 };
                 try
                 {

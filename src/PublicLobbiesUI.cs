@@ -135,18 +135,18 @@ namespace BigWalkPublicLobbies
             // 超过 64 字节时移除密码属性，而不是截断发布。
             if (string.IsNullOrEmpty(password))
             {
-                carrier.RemoveAttribute("bwpl_password");
+                carrier.RemoveAttribute(RoomTag.PasswordAttributeKey);
                 DebugLog.Info("[Tag] 已请求移除密码属性（密码已清空；结果由 EOS 异步决定）");
                 return true;
             }
             int byteLen = System.Text.Encoding.UTF8.GetByteCount(password);
-            if (byteLen > 64)
+            if (byteLen > RoomTag.MaxPasswordBytes)
             {
-                carrier.RemoveAttribute("bwpl_password");
-                DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {64}，已请求移除密码属性（不截断发布）");
+                carrier.RemoveAttribute(RoomTag.PasswordAttributeKey);
+                DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {RoomTag.MaxPasswordBytes}，已请求移除密码属性（不截断发布）");
                 return true;
             }
-            carrier.UpdateLobbyAttribute("bwpl_password", password);
+            carrier.UpdateLobbyAttribute(RoomTag.PasswordAttributeKey, password);
             DebugLog.Info($"[Tag] 已请求更新密码属性（{byteLen} 字节；结果由 EOS 异步决定，值不记录）");
             return true;
         }
@@ -415,7 +415,7 @@ namespace BigWalkPublicLobbies
             if (__instance == null)
             { DebugLog.Warn("[Tag] 建房未写模组标签：__instance 为空"); return; }
             // 我们自己写的属性也会再进这里，跳过以免递归
-            if (attributeKey == "bwpl_open" || attributeKey == "bwpl_password" || attributeKey == "bwpl_max") return;
+            if (attributeKey == RoomTag.AttributeKey || attributeKey == RoomTag.PasswordAttributeKey || attributeKey == RoomTag.MaxPlayersAttributeKey) return;
 
             float now = Time.realtimeSinceStartup;
             bool injected = false;
@@ -433,7 +433,7 @@ namespace BigWalkPublicLobbies
                     return;
                 }
 
-                __instance.UpdateAttribute(update, "bwpl_open", "1");
+                __instance.UpdateAttribute(update, RoomTag.AttributeKey, RoomTag.AttributeValue);
                 _lastInjectedModification = modPtr;
                 _lastInjectedLobbyId = lobbyId;
                 _lastInjectedAt = now;
@@ -461,7 +461,7 @@ namespace BigWalkPublicLobbies
                 {
                     try
                     {
-                        __instance.UpdateAttribute(update, "bwpl_max", cap.ToString());
+                        __instance.UpdateAttribute(update, RoomTag.MaxPlayersAttributeKey, cap.ToString());
                         DebugLog.Info($"[Tag] 建房写入世界人数上限 {cap}（bwpl_max）");
                     }
                     catch (Exception e) { DebugLog.Warn("[Tag] 写入世界人数上限失败（列表将不显示人数）: " + e.Message); }
@@ -482,13 +482,13 @@ namespace BigWalkPublicLobbies
                 else
                 {
                     int byteLen = System.Text.Encoding.UTF8.GetByteCount(password);
-                    if (byteLen > 64)
-                        DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {64}，只写标签不发布密码（不截断）");
+                    if (byteLen > RoomTag.MaxPasswordBytes)
+                        DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {RoomTag.MaxPasswordBytes}，只写标签不发布密码（不截断）");
                     else
                     {
                         try
                         {
-                            __instance.UpdateAttribute(update, "bwpl_password", password);
+                            __instance.UpdateAttribute(update, RoomTag.PasswordAttributeKey, password);
                             DebugLog.Debug($"[Tag] 建房写入密码属性（密码 {byteLen} 字节，值不记录）");
                         }
                         catch (Exception e) { DebugLog.Warn("[Tag] 建房密码属性写入失败（标签已写入，列表将显示「密码不可用」）: " + e.Message); }

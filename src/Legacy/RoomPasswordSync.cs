@@ -115,18 +115,18 @@ internal static class RoomPasswordSync
 
         if (string.IsNullOrEmpty(password))
         {
-            carrier.RemoveAttribute("bwpl_password");
+            carrier.RemoveAttribute(RoomTag.PasswordAttributeKey);
             DebugLog.Info("[Tag] 已请求移除密码属性（密码已清空；结果由 EOS 异步决定）");
             return;
         }
         int byteLen = System.Text.Encoding.UTF8.GetByteCount(password);
-        if (byteLen > 64) // 发布上限 64 UTF-8 字节
+        if (byteLen > RoomTag.MaxPasswordBytes) // 发布上限 64 UTF-8 字节
         {
-            carrier.RemoveAttribute("bwpl_password");
-            DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {64}，已请求移除密码属性（不截断发布）");
+            carrier.RemoveAttribute(RoomTag.PasswordAttributeKey);
+            DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {RoomTag.MaxPasswordBytes}，已请求移除密码属性（不截断发布）");
             return;
         }
-        carrier.UpdateLobbyAttribute("bwpl_password", password);
+        carrier.UpdateLobbyAttribute(RoomTag.PasswordAttributeKey, password);
         DebugLog.Info($"[Tag] 已请求更新密码属性（{byteLen} 字节；结果由 EOS 异步决定，值不记录）");
     }
 

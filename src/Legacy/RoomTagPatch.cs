@@ -241,7 +241,7 @@ internal static class RoomTagPatch
         if (update == null) { DebugLog.Warn("[Tag] 建房未写模组标签：LobbyModification 为空"); return; }
         if (__instance == null) { DebugLog.Warn("[Tag] 建房未写模组标签：__instance 为空"); return; }
         // 模组自己写入的属性也会穿过此处——跳过，避免重入。
-        if (attributeKey == "bwpl_open" || attributeKey == "bwpl_password") return;
+        if (attributeKey == RoomTag.AttributeKey || attributeKey == RoomTag.PasswordAttributeKey) return;
         // 标签幂等注入防护：同一 LobbyModification 句柄（按地址）在 5s 窗口内已注入过 → 跳过，
         // 避免对同一次建房重复写模组属性。
         float nowT = UnityEngine.Time.realtimeSinceStartup;
@@ -255,7 +255,7 @@ internal static class RoomTagPatch
             }
             _lastInjectedModification = ptr;
             _lastInjectedAt = nowT;
-            __instance.UpdateAttribute(update, "bwpl_open", "1");
+            __instance.UpdateAttribute(update, RoomTag.AttributeKey, RoomTag.AttributeValue);
             DebugLog.Info("[Tag] 已请求写入模组标签 bwpl_open=1（结果由 EOS 异步决定）");
 
             // 读取已提交密码（只读 SaveManager.currentData）。
@@ -270,14 +270,14 @@ internal static class RoomTagPatch
             {
                 // 只写进游戏已经产生的建房句柄，不另建 LobbyModification。
                 int byteLen = System.Text.Encoding.UTF8.GetByteCount(pwd);
-                if (byteLen > 64) // 发布上限 64 UTF-8 字节
+                if (byteLen > RoomTag.MaxPasswordBytes) // 发布上限 64 UTF-8 字节
                 {
                     // 超限时只少发布密码属性；不截断。
-                    DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {64}，只写标签不发布密码（不截断）");
+                    DebugLog.Warn($"[Tag] 密码 {byteLen} 字节超过发布上限 {RoomTag.MaxPasswordBytes}，只写标签不发布密码（不截断）");
                 }
                 else
                 {
-                    try { __instance.UpdateAttribute(update, "bwpl_password", pwd); DebugLog.Debug($"[Tag] 建房写入密码属性（密码 {byteLen} 字节，值不记录）"); }
+                    try { __instance.UpdateAttribute(update, RoomTag.PasswordAttributeKey, pwd); DebugLog.Debug($"[Tag] 建房写入密码属性（密码 {byteLen} 字节，值不记录）"); }
                     catch (Exception pex) { DebugLog.Warn("[Tag] 建房密码属性写入失败（标签已写入，列表将显示「密码不可用」）: " + pex.Message); }
                 }
             }
