@@ -226,7 +226,7 @@ namespace BigWalkPublicLobbies
                     return;
                 }
 
-                carrier.FindLobbies(_effectiveMaxResults, parameters);
+                carrier.FindLobbies(MaxResults, parameters);
             }
             catch (Exception ex)
             {
@@ -259,11 +259,11 @@ namespace BigWalkPublicLobbies
                 LobbySearch search = null;
                 try
                 {
-                    var coPtr = new CreateLobbySearchOptions { MaxResults = MaxResults };
-                    var r0 = li.CreateLobbySearch(ref coPtr, out search);
-                    if (r0 != Result.Success || search == null)
+                    var createOptions = new CreateLobbySearchOptions { MaxResults = MaxResults };
+                    var rCreate = li.CreateLobbySearch(ref createOptions, out search);
+                    if (rCreate != Result.Success || search == null)
                     {
-                        DebugLog.Warn($"[Tag] 自检 CreateLobbySearch → {r0}，search={(search == null ? "null" : "ok")}");
+                        DebugLog.Warn($"[Tag] 自检 CreateLobbySearch → {rCreate}，search={(search == null ? "null" : "ok")}");
                         if (search != null)
                             try { search.Release(); }
                             catch (Exception ex) { DebugLog.Warn("[Tag] 自检句柄释放失败: " + ex.Message); }
@@ -318,11 +318,6 @@ namespace BigWalkPublicLobbies
                 return null;
             }
         }
-
-        /// <summary>
-        /// Read-only copy of MaxResults that is passed to FindLobbies.
-        /// </summary>
-        private static readonly uint _effectiveMaxResults = MaxResults;
 
         private static void AddLocalRoom()
         {

@@ -231,7 +231,7 @@ public class PublicLobbyMod : MonoBehaviour
     // ---------------- v1.6：建房页"模组房标签"开关 ----------------
     // 在建房选择页（HostMenuSelect）与规则确认页（HostMenuConfirm）左侧各注入一个整行按钮和一段提示文本；
     // 点击切换 ModState.EnableRoomTag 并写回 config。
-    private const string HostRoom = "RoomTagToggle";
+    private const string HostSwitchName = "RoomTagToggle";
 
     private void UpdateHostSwitch()
     {
@@ -289,7 +289,7 @@ public class PublicLobbyMod : MonoBehaviour
     private void InjectHostSwitch(Transform parent)
     {
         // 整行按钮（false = 不加背景图）
-        var go = UiStyle.CreateOverlayButton(parent, HostRoom, ToggleRoomTag, false);
+        var go = UiStyle.CreateOverlayButton(parent, HostSwitchName, ToggleRoomTag, false);
         if (go == null) return;
         var rect = go.GetComponent<RectTransform>();
         if (rect != null)
@@ -304,8 +304,8 @@ public class PublicLobbyMod : MonoBehaviour
         }
         // The text is picked from the state at injection time; later changes go through
         // RefreshHostSwitchText.
-        var tOn = UiStyle.OverlayLabel(go, ModText.T(ModState.EnableRoomTag ? "tag_on" : "tag_off"), 30f, UiStyle.InkPrimary);
-        if (tOn != null) _hostSwitchTmps.Add(tOn);
+        var label = UiStyle.OverlayLabel(go, ModText.T(ModState.EnableRoomTag ? "tag_on" : "tag_off"), 30f, UiStyle.InkPrimary);
+        if (label != null) _hostSwitchTmps.Add(label);
         else DebugLog.Warn("[模组] host 开关标签文本创建失败（OverlayLabel 返回 null）");
         var tip = UiStyle.CreateLabel("RoomTagTip", parent, ModText.T("tag_tip"), 30f,
             TextAlignmentOptions.Left, UiStyle.InkPrimary, true, 8f);
@@ -343,10 +343,10 @@ public class PublicLobbyMod : MonoBehaviour
 
     private void RefreshHostSwitchText()
     {
-        var tOn = ModText.T(ModState.EnableRoomTag ? "tag_on" : "tag_off");
+        var val = ModText.T(ModState.EnableRoomTag ? "tag_on" : "tag_off");
         var tip = ModText.T("tag_tip");
         for (int i = 0; i < _hostSwitchTmps.Count; i++)
-            if (_hostSwitchTmps[i] != null) { UiStyle.ApplyFont(_hostSwitchTmps[i]); _hostSwitchTmps[i].text = tOn; }
+            if (_hostSwitchTmps[i] != null) { UiStyle.ApplyFont(_hostSwitchTmps[i]); _hostSwitchTmps[i].text = val; }
         for (int i = 0; i < _hostTipTmps.Count; i++)
             if (_hostTipTmps[i] != null) { UiStyle.ApplyFont(_hostTipTmps[i]); _hostTipTmps[i].text = tip; }
     }

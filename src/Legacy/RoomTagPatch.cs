@@ -247,7 +247,7 @@ internal static class RoomTagPatch
         float nowT = UnityEngine.Time.realtimeSinceStartup;
         try
         {
-            var ptr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)update).Pointer;
+            var ptr = update.Pointer;
             if (ptr == _lastInjectedModification && nowT - _lastInjectedAt < 5f)
             {
                 DebugLog.Debug($"[Tag] 跳过标签注入：同一 LobbyModification 实例在 {nowT - _lastInjectedAt:F2}s 内已注入过（地址复用保护）");
